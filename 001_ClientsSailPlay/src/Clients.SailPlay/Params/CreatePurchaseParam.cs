@@ -1,0 +1,25 @@
+using System.Runtime.Serialization;
+using System.Text.Json.Serialization;
+using Newtonsoft.Json.Converters;
+
+namespace Clients.SailPlay.Params
+{
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum CreatePurchaseParam
+    {
+        [EnumMember(Value = "order_num")]
+        OrderNum,
+        [EnumMember(Value = "cart")]
+        Cart,
+        [EnumMember(Value = "cart_id")]
+        CartId,
+        [EnumMember(Value = "promocodes")]
+        Promocodes,
+        [EnumMember(Value = "discount_points_writeoff")]
+        DiscountPointsWriteoff,
+        [EnumMember(Value = "force_complete")]
+        ForceComplete,
+        [EnumMember(Value = "attrs")]
+        Attrs
+    }
+}

@@ -1,0 +1,12 @@
+namespace Plugin.App.Enums;
+
+public enum TagCategoryName
+{
+    Unknown,
+    Visible,
+    Manual,
+    FromLocalConfig,
+
+    Attribute,
+    Variable,
+}

@@ -1,0 +1,9 @@
+namespace Plugin.App.Interfaces;
+
+public interface IValidateService
+{
+    bool BrinetixCheckin(string scannedCode);
+    bool QuickCheckin(string scannedCode);
+    bool Phone(string phoneNumber);
+    bool Card(string cardNumber);
+}
