@@ -203,7 +203,7 @@ namespace Plugin.App.Services.SailPlay
 
                 if (!string.IsNullOrEmpty(quickCheckin.CpqrPayload))
                 {
-                    ReadyToYaPayHelper.SetReadyToYaPay(order, _externalDataService);
+                    ReadyToYaPayHelper.SetReadyToYaPay(order, _externalDataService, true);
                     
                     _cpqrHandleService.InvokeCpqr(quickCheckin.CpqrPayload, order, guestId.Value);
                 }
@@ -300,22 +300,22 @@ namespace Plugin.App.Services.SailPlay
             if (order.IsOffline(_externalDataService))
             {
                 return _orderUserService.AddIikoUserByPhoneWithResult(order, quickCheckin.GuestInfo.PhoneNumber,
-                    operationService);
+                    operationService, false);
             }
 
             if (userData != null && userData.Status == 0)
             {
-                return _orderUserService.AddUserWithResult(order, userData, checkInType, operationService);
+                return _orderUserService.AddUserWithResult(order, userData, checkInType, operationService, false);
             }
 
-            if (userData != null && userData.StatusCode == -4000 && _configurationService.Get().AutoRegistrationEnabled)
+            if (userData != null && userData.StatusCode == Clients.SailPlay.Enums.ResponceStatusCode.ClientNotFound && _configurationService.Get().AutoRegistrationEnabled)
             {
                 userData = _sailPlayUserService.CreateGuest(quickCheckin.GuestInfo.PhoneNumber,
                     RegistrationType.Auto);
 
                 if (userData != null)
                 {
-                    return _orderUserService.AddUserWithResult(order, userData, checkInType, operationService);
+                    return _orderUserService.AddUserWithResult(order, userData, checkInType, operationService, false);
                 }
 
                 _logger.WithoutSentry().Warning("[QC] Не удалось создать клиента в SailPlay");
@@ -339,7 +339,7 @@ namespace Plugin.App.Services.SailPlay
             {
                 var status = _promocodeService.CheckPromocode(promocode, phone);
 
-                if (status == PromocodeStatus.Success)
+                if (status == PromocodeStatus.Ok)
                 {
                     try
                     {

@@ -118,7 +118,7 @@ public static class RestRequestExtensions
             throw new ArgumentNullException(nameof(request));
         }
 
-        if (value != Gender.Default)
+        if (value != Gender.None)
         {
             return request.AddParameter(name, ((int) value).ToString());
         }

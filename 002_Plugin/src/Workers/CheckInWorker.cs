@@ -130,11 +130,11 @@ namespace Plugin.App.Workers
                             else continue;
 
                             if (userData != null && userData != null &&
-                                userData.Status == ResponceStatus.ok)
+                                userData.Status == ResponceStatus.Ok)
                             {
                                 if (userData != _orderUserService.GetUserData(orderDetal))
                                 {
-                                    _orderUserService.AddUser(orderDetal, userData, checkInType, OperationService);
+                                    _orderUserService.AddUser(orderDetal, userData, checkInType, OperationService, false);
                                     orderDetal = OperationService.GetOrderById(orderDetal.Id);
                                     OperationService.DeleteOrderExternalData(_checkInScannedValueKey, orderDetal, _credentials);
 

@@ -73,7 +73,7 @@ namespace Clients.SailPlay.Base
             return _restClient;
         }
 
-        protected RestResponse<TEntity> Execute<TEntity>(RestRequest request, TimeSpan? expires = null, bool isCached = false, LoggingType? loggingType = null)
+        protected RestResponse<TEntity> Execute<TEntity>(RestRequest request, TimeSpan? cacheDurationTime = null, bool withCache = false, LoggingType? loggingType = null)
             where TEntity : class
         {
             RestResponse<TEntity> response;
@@ -90,12 +90,12 @@ namespace Clients.SailPlay.Base
             {
                 try
                 {
-                    response = isCached ?
+                    response = withCache ?
                         TryGetClient()?.CachedExecute<TEntity>(
                             request: request,
                             logger: Logger,
                             appCache: AppCache,
-                            expires: expires ?? TimeSpan.FromMinutes(15),
+                            expires: cacheDurationTime ?? TimeSpan.FromMinutes(15),
                             cacheKeyPrefx: null,
                             settings: new LoggingSettings { LoggingFormat = loggingType ?? LoggingType.BaseInformation }) :
                         TryGetClient()?.Execute<TEntity>(request, Logger, new LoggingSettings { LoggingFormat = loggingType.GetValueOrDefault() });
@@ -185,7 +185,7 @@ namespace Clients.SailPlay.Base
             return response;
         }
 
-        protected RestResponse SafeExecute(RestRequest request, int retryCount, TimeSpan sleepSeconds)
+        protected RestResponse SafeExecute(RestRequest request, int maxTryCount, TimeSpan HisTimeout)
         {
             RestResponse response;
             if (!Config.IsValid())
@@ -200,7 +200,7 @@ namespace Clients.SailPlay.Base
             {
                 try
                 {
-                    response = TryGetClient()?.SafeExecute(request, Logger, retryCount, (int)sleepSeconds.TotalSeconds);
+                    response = TryGetClient()?.SafeExecute(request, Logger, maxTryCount, (int)HisTimeout.TotalSeconds);
                 }
                 catch (AuthenticationException authenticationException)
                 {

@@ -30,7 +30,7 @@ namespace Clients.SailPlay.Clients
         const string UriPathForRemoveTagList = "api/v2/users/tags/delete/";
 		const string UriPathForGetActionsBalance = "api/v2/marketing-actions/balance/";
         const string UriPathForGetUserAttributes = "api/v2/users/attributes/get-values-by-user/";
-		const string UriPathForGetCustomVars = "/users/custom-vars/get/batch/";
+		const string UriPathForGetCustomVars = "api/v2/users/custom-vars/get/batch/";
 		const string UriPathForAddCustomVars = "api/v2/users/custom-vars/add/";
 		const string UriPathForDeleteCustomVars = "api/v2/users/custom-vars/delete/";
         const string UriPathForMarketingActions = "api/v2/marketing-actions/list/";

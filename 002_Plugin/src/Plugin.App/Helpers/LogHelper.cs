@@ -10,7 +10,7 @@ namespace Plugin.App.Helpers
 {
     public static class LogHelper
     {
-        public static void LogAppliedDiscounts(ILogger logger, IOperationService operationService,
+        public static void LogAppliedDiscounts(this ILogger logger, IOperationService operationService,
             IOrderDiscountService discountService, IOrderPaymentService paymentService, IOrder order,
             decimal discount, decimal points)
         {

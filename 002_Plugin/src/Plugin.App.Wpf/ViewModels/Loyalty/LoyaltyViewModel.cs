@@ -355,7 +355,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                 else
                 {
                     var userData = _userService.GetUserData(_order, true);
-                    if (userData?.StatusCode == -4000)
+                    if (userData?.StatusCode == Clients.SailPlay.Enums.ResponceStatusCode.ClientNotFound)
                     {
                         // пользователь не зарегистрирован
                         userData = _sailPlayUserService.CreateGuest(Phone, RegistrationType.Auto);
@@ -565,7 +565,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                 _logger.Debug("Нажата кнопка «Применить» для промокода '{Promocode}' (VM {VmId}, заказ {Num}).",
                     EnteredPromocode, GetHashCode(), _order?.Number);
                 var result = _promocodeService.CheckPromocode(EnteredPromocode, Phone);
-                if (result == PromocodeStatus.Success)
+                if (result == PromocodeStatus.Ok)
                 {
                     // на момент загрузки окна, при открытии с чека оплаты нет номера пречека, нужно обновить заказ
                     var order = _operationService.GetOrderById(_order.Id);

@@ -89,7 +89,7 @@ namespace Plugin.App.Services.IikoWaiter
             if (user == null)
                 throw new UserFacingException("Не удалось получить информацию о госте в системе SailPlay");
 
-            _orderUserService.AddUser(order, user, type, _operationService);
+            _orderUserService.AddUser(order, user, type, _operationService, false);
 
             return new CheckinResponse();
         }

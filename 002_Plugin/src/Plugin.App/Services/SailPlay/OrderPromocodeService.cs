@@ -85,7 +85,7 @@ namespace Plugin.App.Services.SailPlay
 
         public Promocode GetPromocodeInfo(string promocode, string phone = null)
         {
-            var promocodeResponce = _promocodeClient.SearchPromocode(promocode, new KeyValuePair<UserIdParam, object>(UserIdParam.Phone, phone));
+            var promocodeResponce = _promocodeClient.SearchPromocode(promocode, new KeyValuePair<UserIdParam, object>(UserIdParam.UserPhone, phone));
             if (promocodeResponce != null && promocodeResponce.StatusCode != 0)
             {
                 return promocodeResponce.Data.Promocodes.FirstOrDefault(x => string.Equals(x.Number.ToUpper().Trim(), promocode.ToUpper().Trim()));
@@ -95,7 +95,7 @@ namespace Plugin.App.Services.SailPlay
 
         public PromocodeStatus CheckPromocode(string promocode, string phone = null)
         {
-            var promocodeResponce = _promocodeClient.SearchPromocode(promocode, new KeyValuePair<UserIdParam, object>(UserIdParam.Phone, phone));
+            var promocodeResponce = _promocodeClient.SearchPromocode(promocode, new KeyValuePair<UserIdParam, object>(UserIdParam.UserPhone, phone));
             if (promocodeResponce != null && promocodeResponce.StatusCode != 0)
             {
                 var content = promocodeResponce.Data;

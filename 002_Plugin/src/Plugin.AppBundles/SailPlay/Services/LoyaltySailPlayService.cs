@@ -384,7 +384,7 @@ namespace Plugin.App.Services.SailPlay
         /// <inheritdoc />
         public List<PreferenceItem> GetPreference(KeyValuePair<UserIdParam, object> userIdParam)
         {
-            RestSharp.RestResponse<PromocodesResponceContent> result = this._promocodeClient.GetPromocodesForUser(userIdParam);
+            RestSharp.RestResponse<PromocodesResponceContent> result = this._promocodeClient.GetPromocodesForUser(userIdParam, null);
             
             if (result != null)
             {
@@ -442,30 +442,30 @@ namespace Plugin.App.Services.SailPlay
                 }
 
                 List<IOrder> orders = this._operationService.GetOrders(false).Where(o => splitOrderData.ChildOrderIds.Contains(o.Id)).ToList();
-                result.Add(CalcParam.PositionsParam, splitOrderData.Products);
-                result.Add(CalcParam.PromocodesParam, orders.SelectMany(o => this._promocodeService.GetPromocodes(o)).ToArray());
-                result.Add(CalcParam.AttributesParam, this._attributesService.GetSplitOrderAttributes(orders, splitOrderData));
+                result.Add(CalcParam.Cart, splitOrderData.Products);
+                result.Add(CalcParam.Promocodes, orders.SelectMany(o => this._promocodeService.GetPromocodes(o)).ToArray());
+                result.Add(CalcParam.Attrs, this._attributesService.GetSplitOrderAttributes(orders, splitOrderData));
             }
             else
             {
-                result.Add(CalcParam.PositionsParam, order.Items.GetCart(this._sailPlayBasketService.GetSendingSettings(), discount));
-                result.Add(CalcParam.PromocodesParam, this._promocodeService.GetPromocodes(order).ToArray());
-                result.Add(CalcParam.AttributesParam, this._attributesService.GetOrderAttributes(order, requestedPointsAmount));
+                result.Add(CalcParam.Cart, order.Items.GetCart(this._sailPlayBasketService.GetSendingSettings(), discount));
+                result.Add(CalcParam.Promocodes, this._promocodeService.GetPromocodes(order).ToArray());
+                result.Add(CalcParam.Attrs, this._attributesService.GetOrderAttributes(order, requestedPointsAmount));
             }
 
-            result.Add(CalcParam.ChangedParam, 1);
+            result.Add(CalcParam.Verbose, 1);
 
             points = requestedPointsAmount ?? this.GetCalcPoints(order);
 
             if (points >= 0)
             {
                 
-                result.Add(CalcParam.PointsParam, (int)points);
+                result.Add(CalcParam.DiscountPointsWriteoff, (int)points);
             }
             else
             {
                 _logger.Fatal("Значение бонусов было минусовым");
-                result.Add(CalcParam.PointsParam, 0);
+                result.Add(CalcParam.DiscountPointsWriteoff, 0);
             }
             
             string phoneNumber = _orderUserService.GetUserPhone(order);
@@ -474,11 +474,11 @@ namespace Plugin.App.Services.SailPlay
 
             if (checkinType == CheckInType.Card)
             {
-                result.Add(CalcParam.CardParam, cardNumber);
+                result.Add(CalcParam.OriginUserId, cardNumber);
             }
             else if (checkinType == CheckInType.Phone)
             {
-                result.Add(CalcParam.PhoneParam, phoneNumber);
+                result.Add(CalcParam.UserPhone, phoneNumber);
             }
             
             _logger.Debug("Собраны calc параметры для заказа {Number}:{Id}", order.Number, order.Id);
@@ -625,11 +625,11 @@ namespace Plugin.App.Services.SailPlay
             {
                 order = _operationService.TryGetOrderById(order.Id);
 
-                orderParam.Add(CreatePurchaseParam.MaxPointsParam, (int) this._paymentService.GetPointsCount(order));
-                orderParam.Add(CreatePurchaseParam.NumberParam, OrderNumSailPlayHelper.GetOrderNum(order.Id, order.Number));
-                orderParam.Add(CreatePurchaseParam.PromocodesParam, this._promocodeService.GetPromocodes(order).ToArray());
-                orderParam.Add(CreatePurchaseParam.PositionsParam, order.Items.GetCart(this._sailPlayBasketService.GetSendingSettings(), discount));
-                orderParam.Add(CreatePurchaseParam.AttributesParam, this._attributesService.GetClosedOrderAttributes(order));
+                orderParam.Add(CreatePurchaseParam.DiscountPointsWriteoff, (int) this._paymentService.GetPointsCount(order));
+                orderParam.Add(CreatePurchaseParam.OrderNum, OrderNumSailPlayHelper.GetOrderNum(order.Id, order.Number));
+                orderParam.Add(CreatePurchaseParam.Promocodes, this._promocodeService.GetPromocodes(order).ToArray());
+                orderParam.Add(CreatePurchaseParam.Cart, order.Items.GetCart(this._sailPlayBasketService.GetSendingSettings(), discount));
+                orderParam.Add(CreatePurchaseParam.Attrs, this._attributesService.GetClosedOrderAttributes(order));
 
                 phoneNumber = _orderUserService.GetUserPhone(order);
                 cardNumber = _orderUserService.GetUserCard(order);
@@ -650,26 +650,26 @@ namespace Plugin.App.Services.SailPlay
                 {
                     return null;
                 }
-                orderParam.Add(CreatePurchaseParam.MaxPointsParam, orders.Sum(o => (int) this._paymentService.GetPointsCount(o)));
-                orderParam.Add(CreatePurchaseParam.NumberParam, splitOrderData.Number);
-                orderParam.Add(CreatePurchaseParam.PromocodesParam, orders.SelectMany(o => this._promocodeService.GetPromocodes(o)).ToArray());
-                orderParam.Add(CreatePurchaseParam.PositionsParam, splitOrderData.Products);
-                orderParam.Add(CreatePurchaseParam.AttributesParam, this._attributesService.GetSplitOrderAttributes(orders, splitOrderData));
+                orderParam.Add(CreatePurchaseParam.DiscountPointsWriteoff, orders.Sum(o => (int) this._paymentService.GetPointsCount(o)));
+                orderParam.Add(CreatePurchaseParam.OrderNum, splitOrderData.Number);
+                orderParam.Add(CreatePurchaseParam.Promocodes, orders.SelectMany(o => this._promocodeService.GetPromocodes(o)).ToArray());
+                orderParam.Add(CreatePurchaseParam.Cart, splitOrderData.Products);
+                orderParam.Add(CreatePurchaseParam.Attrs, this._attributesService.GetSplitOrderAttributes(orders, splitOrderData));
 
                 phoneNumber = _orderUserService.GetUserPhone(orders.FirstOrDefault());
                 cardNumber = _orderUserService.GetUserCard(orders.FirstOrDefault());
                 checkinType = order.GetCheckinType(phoneNumber, cardNumber, _externalDataService, _logger);
             }
 
-            orderParam.Add(CreatePurchaseParam.ChangedParam, 1);
+            orderParam.Add(CreatePurchaseParam.ForceComplete, 1);
 
             if (checkinType == CheckInType.Card)
             {
-                checkInValue = new KeyValuePair<UserIdParam, object>(UserIdParam.CardParam, cardNumber);
+                checkInValue = new KeyValuePair<UserIdParam, object>(UserIdParam.OriginUserId, cardNumber);
             }
             else if (checkinType == CheckInType.Phone)
             {
-                checkInValue = new KeyValuePair<UserIdParam, object>(UserIdParam.PhoneParam, phoneNumber);
+                checkInValue = new KeyValuePair<UserIdParam, object>(UserIdParam.UserPhone, phoneNumber);
             }
             else
             {

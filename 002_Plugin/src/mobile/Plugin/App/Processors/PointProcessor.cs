@@ -117,7 +117,7 @@ public sealed class PointProcessor : MarshalByRefObject, IPaymentProcessor {
     var result = _loyaltySailPlayService.SendOrder(order);
 
     if (result != null &&
-        result.Status == Clients.SailPlay.Enums.ResponceStatus.Success) {
+        result.Status == Clients.SailPlay.Enums.ResponceStatus.Ok) {
       order.AsSent(_externalDataService, _logger);
       return;
     }
