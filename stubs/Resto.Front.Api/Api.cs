@@ -78,19 +78,11 @@ namespace Resto.Front.Api
         IReadOnlyList<IPaymentType> GetPaymentTypes();
         string GetPaymentSystemKey(IPaymentType paymentType);
         IDisposable RegisterPaymentSystem(IPaymentProcessor paymentProcessor);
-        void AddPaymentItem(decimal sum, IPaymentItemAdditionalData additionalData, IPaymentType paymentType, IOrderStub order, ICredentials credentials);
         void ChangePaymentItemSum(decimal sum, decimal? tipsSum, decimal? sumFromCard, IPaymentItemStub paymentItem, IOrderStub order, ICredentials credentials);
         void DeletePaymentItem(IPaymentItemStub paymentItem, IOrderStub order, ICredentials credentials);
         void DeleteExternalPaymentItem(IPaymentItemStub paymentItem, IOrderStub order, ICredentials credentials);
 
         IReadOnlyList<IDiscountType> GetDiscountTypes();
-        void AddDiscount(IDiscountType discountType, IOrderStub order, ICredentials credentials);
-        void AddFlexibleSumDiscount(decimal discountSum, IDiscountType discountType, IOrderStub order, ICredentials credentials);
-        void AddFlexibleSumDiscount(IReadOnlyDictionary<Guid, decimal> discountSumByOrderItemId, IDiscountType discountType, IOrderStub order, ICredentials credentials);
-        void DeleteDiscount(IAppliedDiscountItem discountItem, IOrderStub order, ICredentials credentials);
-
-        void AddOrderProductItem(decimal amount, IProduct product, IOrderStub order, ICredentials credentials);
-        void DeleteOrderItem(IOrderItemStub item, IOrderStub order, ICredentials credentials);
 
         IClient CreateClient(Guid id, string name, IReadOnlyList<PhoneDto> phones, string cardNumber, DateTime dateCreated, ICredentials credentials);
         IClient GetClientById(Guid clientId);
@@ -98,7 +90,6 @@ namespace Resto.Front.Api
         IReadOnlyList<IClient> SearchClients(string searchValue, ICredentials credentials, SearchType searchType, ClientFields fields);
         void ChangeClientName(string name, IClient client, ICredentials credentials);
         void ChangeClientEmails(IReadOnlyList<EmailDto> emails, IClient client, ICredentials credentials);
-        void ChangeClientPhones(IReadOnlyList<PhoneDto> phones, IClient client, ICredentials credentials);
         bool AddClientToOrder(IOrderStub order, IClient client, ICredentials credentials);
         void RemoveOrderClient(IOrderStub order, IClient client, ICredentials credentials);
 
@@ -124,7 +115,6 @@ namespace Resto.Front.Api.Editors.Stubs
 {
     public interface IOrderStub { Guid Id { get; } }
     public interface IOrderItemStub { Guid Id { get; } }
-    public interface INewOrderItemStub : IOrderItemStub { }
     public interface IPaymentItemStub { Guid Id { get; } }
     public interface INewPaymentItemStub : IPaymentItemStub { }
 }
@@ -137,17 +127,9 @@ namespace Resto.Front.Api.Editors
         void ChangePaymentItemSum(decimal sum, decimal? tipsSum, decimal? sumFromCard, IPaymentItemStub paymentItem, IOrderStub order);
         void DeletePaymentItem(IPaymentItemStub paymentItem, IOrderStub order);
         void DeleteExternalPaymentItem(IPaymentItemStub paymentItem, IOrderStub order);
-        void AddDiscount(IDiscountType discountType, IOrderStub order);
-        void AddFlexibleSumDiscount(decimal discountSum, IDiscountType discountType, IOrderStub order);
         void AddFlexibleSumDiscount(IReadOnlyDictionary<Guid, decimal> discountSumByOrderItemId, IDiscountType discountType, IOrderStub order);
         void DeleteDiscount(IAppliedDiscountItem discountItem, IOrderStub order);
-        INewOrderItemStub AddOrderProductItem(decimal amount, IProduct product, IOrderStub order);
-        void AddOrderModifierItem(decimal amount, IProduct modifier, IOrderItemStub productItem, IOrderStub order);
         void DeleteOrderItem(IOrderItemStub item, IOrderStub order);
-        void AddClientToOrder(IClient client, IOrderStub order);
-        void RemoveOrderClient(IClient client, IOrderStub order);
-        void AddOrderExternalData(string key, string value, bool isPublic, IOrderStub order);
-        void DeleteOrderExternalData(string key, IOrderStub order);
     }
 }
 
@@ -163,9 +145,7 @@ namespace Resto.Front.Api.UI
         void ChangeProgressBarMessage(string message);
         bool ShowYesNoPopup(string title, string message);
         void ShowOkPopup(string title, string message);
-        void ShowErrorPopup(string message);
         string ShowKeyboard(string title, string initialText = null, bool isMultiline = false, int maxTextLength = 1000, bool capitalize = false);
-        int ShowChooserPopup(string title, IReadOnlyList<string> items);
     }
 }
 
@@ -177,7 +157,6 @@ namespace Resto.Front.Api.Exceptions
     public class EntityAlreadyInUseException : FrontApiException { public EntityAlreadyInUseException(string message) : base(message) { } }
     public class ConstraintViolationException : FrontApiException { public ConstraintViolationException(string message) : base(message) { } }
     public class AuthenticationException : FrontApiException { public AuthenticationException(string message) : base(message) { } }
-    public class ExternalOperationNotFoundException : FrontApiException { public ExternalOperationNotFoundException(string message) : base(message) { } }
     public class PaymentActionFailedException : FrontApiException { public PaymentActionFailedException(string message) : base(message) { } }
     public class PaymentActionCancelledException : FrontApiException { public PaymentActionCancelledException(string message) : base(message) { } }
 }

@@ -15,7 +15,6 @@ namespace Resto.Front.Api.Data.Orders.Interface
         IProduct Product { get; }
         decimal Amount { get; }
         decimal Price { get; }
-        decimal Cost { get; }
         decimal ResultSum { get; }
     }
 }
@@ -27,7 +26,6 @@ namespace Resto.Front.Api.Data.Orders
     public interface IOrder : IOrderStub
     {
         int Number { get; }
-        int Revision { get; }
         OrderStatus Status { get; }
         DateTime OpenTime { get; }
         DateTime? CloseTime { get; }
@@ -45,7 +43,6 @@ namespace Resto.Front.Api.Data.Orders
     {
         IClient Client { get; }
         string OriginName { get; }
-        bool IsCourierDelivery { get; }
     }
 
     public interface IOrderRootItem : IOrderItem { }
@@ -54,6 +51,7 @@ namespace Resto.Front.Api.Data.Orders
 
     public interface IOrderProductItem : IOrderRootItem
     {
+        string Comment { get; }
         IReadOnlyList<IOrderModifierItem> AssignedModifiers { get; }
     }
 
@@ -62,14 +60,12 @@ namespace Resto.Front.Api.Data.Orders
         Guid Id { get; }
         string Name { get; }
         bool IsActive { get; }
-        bool CanApplySelectively { get; }
     }
 
     public interface IAppliedDiscountItem
     {
         Guid Id { get; }
         IDiscountType DiscountType { get; }
-        decimal DiscountSum { get; }
         IReadOnlyDictionary<Guid, decimal> DiscountSumByOrderItemId { get; }
     }
 
@@ -77,14 +73,9 @@ namespace Resto.Front.Api.Data.Orders
 
     public sealed class NeedToSplitOrderResult
     {
-        public NeedToSplitOrderResult(CheckSplitRequiredResult result, IReadOnlyList<IReadOnlyList<Guid>> itemGroups)
-        {
-            CheckSplitRequiredResult = result;
-            ItemGroups = itemGroups;
-        }
+        public NeedToSplitOrderResult(CheckSplitRequiredResult result) => CheckSplitRequiredResult = result;
 
         public CheckSplitRequiredResult CheckSplitRequiredResult { get; }
-        public IReadOnlyList<IReadOnlyList<Guid>> ItemGroups { get; }
     }
 }
 
@@ -103,7 +94,6 @@ namespace Resto.Front.Api.Data.Menu
         string Name { get; }
         string Number { get; }
         decimal Price { get; }
-        bool IsModifier { get; }
         IProductGroup Parent { get; }
     }
 }
@@ -125,8 +115,6 @@ namespace Resto.Front.Api.Data.Payments
         IPaymentType Type { get; }
         decimal Sum { get; }
         bool IsExternal { get; }
-        bool IsProcessed { get; }
-        string CustomData { get; }
     }
 
     public interface IPaymentItemAdditionalData { }
@@ -239,18 +227,11 @@ namespace Resto.Front.Api.Data.Screens
 
 namespace Resto.Front.Api.Data.Common
 {
-    public enum EntityEventType { Created, Updated, Removed }
-
     public class EntityChangedEventArgs<T> : EventArgs
     {
-        public EntityChangedEventArgs(T entity, EntityEventType eventType)
-        {
-            Entity = entity;
-            EventType = eventType;
-        }
+        public EntityChangedEventArgs(T entity) => Entity = entity;
 
         public T Entity { get; }
-        public EntityEventType EventType { get; }
     }
 }
 

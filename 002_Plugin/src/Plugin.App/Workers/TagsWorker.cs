@@ -4,15 +4,12 @@ using System.Reactive.Linq;
 using Autofac;
 using Clients.SailPlay;
 using Clients.SailPlay.Models;
-using Clients.SailPlay.RequestContent;
 using Clients.SailPlay.ResponceContent;
 using Resto.Front.Api;
 using Plugin.App.Models.Configs;
-using Plugin.App.Patches;
 using Plugin.Sdk.Attributes;
 using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Services;
-using Plugin.Sdk.Services.Image;
 using Serilog;
 
 namespace Plugin.App.Workers

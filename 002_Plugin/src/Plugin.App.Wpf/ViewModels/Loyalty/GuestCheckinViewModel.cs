@@ -2,11 +2,11 @@ using System;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using Clients.SailPlay.Enums;
-using Clients.SailPlay.Models;
 using Plugin.App.Enums;
 using Plugin.App.Extensions;
 using Plugin.App.Interfaces;
@@ -15,7 +15,6 @@ using Plugin.App.Models.SailPlay;
 using Plugin.Sdk.Enums;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Services;
-using Plugin.Sdk.Wpf.Controls;
 using Plugin.Sdk.Wpf.Interfaces;
 using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
@@ -48,6 +47,8 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
         private readonly IOrder _order;
         private SailPlayPluginConfig _config;
         private int _busy;
+        private static readonly bool WpfAvailable = Type.GetType(
+            "System.Windows.Window, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") != null;
 
         [Reactive] public string Phone { get; set; }
         [Reactive] public string Card { get; set; }
@@ -56,7 +57,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
         [Reactive] public string StatusText { get; set; }
         [Reactive] public StatusPanelState State { get; set; }
 
-        public Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View.Dispatcher;
+        public Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View?.Dispatcher;
         public IScreen HostScreen { get; }
         public IViewManager ViewManager { get; }
         public ReactiveCommand<Unit, Unit> CheckinCommand { get; }
@@ -153,11 +154,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                 }
 
                 _logger.Information("В окне чекина отсканирована карта {Card}", value);
-                OnUi(() =>
-                {
-                    Card = value;
-                    Phone = string.Empty;
-                });
+                OnUi(() => Card = value);
                 Task.Run(() => Checkin(CheckInType.Card, false));
             }
             catch (Exception e)
@@ -216,7 +213,13 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 
                 if (userData == null)
                 {
-                    if (_order.IsOffline(_externalDataService) && _viewService.ShowOfflineRetryDialog())
+                    var goOffline = false;
+                    if (_order.IsOffline(_externalDataService))
+                    {
+                        OnUi(() => goOffline = _viewService.ShowOfflineRetryDialog());
+                    }
+
+                    if (goOffline)
                     {
                         CheckinOffline(checkInType, phone, checkInByHand);
                     }
@@ -305,7 +308,10 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
         {
             try
             {
-                OnUi(() => (HostScreen as AppRouterScreen)?.View.Close());
+                if (HasWindow)
+                {
+                    InvokeOnView(() => (HostScreen as AppRouterScreen)?.View?.Close());
+                }
             }
             catch (Exception ex)
             {
@@ -328,6 +334,24 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
         }
 
         private void OnUi(Action action)
+        {
+            if (HasWindow)
+            {
+                InvokeOnView(action);
+            }
+            else
+            {
+                action();
+            }
+        }
+
+        /// <summary>
+        /// Окно WPF есть только у <see cref="AppRouterScreen"/> и только там, где WPF доступен (не в консольных запусках под Mono)
+        /// </summary>
+        private bool HasWindow => WpfAvailable && HostScreen is AppRouterScreen;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void InvokeOnView(Action action)
         {
             var dispatcher = Dispatcher;
             if (dispatcher == null)

@@ -36,7 +36,6 @@ namespace Plugin.App.Services.SailPlay
             _scope = lifetimeScope;
         }
 
-        /// <inheritdoc />
         public SailPlayOrder GetSailPlayOrder(IOrder order, decimal? requestedPointsAmount = null)
         {
             order = OperationService.TryGetOrderById(order.Id) ?? order;

@@ -28,9 +28,7 @@ namespace Plugin.App.Services.SailPlay
         private readonly ILogger _logger;
         private readonly IDisposable _subscription;
 
-        /// <summary>
-        /// Заказы, которые сейчас отправляются, и заказы, отправка которых не удалась (повторяются при следующем изменении заказов)
-        /// </summary>
+        // Заказы в отправке и заказы, которые SailPlay не принял из-за недоступности (повтор при следующем изменении заказов)
         private readonly HashSet<Guid> _sending = new HashSet<Guid>();
         private readonly HashSet<Guid> _failed = new HashSet<Guid>();
 
@@ -50,101 +48,91 @@ namespace Plugin.App.Services.SailPlay
             _configurationService = configurationService;
             _logger = logger;
 
-            _subscription = notificationService.OrderChanged
-                .Subscribe(OnOrderChanged);
+            _subscription = notificationService.OrderChanged.Subscribe(OnOrderChanged);
         }
 
         private void OnOrderChanged(EntityChangedEventArgs<IOrder> args)
         {
-            try
+            if (args?.Entity == null || _configurationService.Get().PluginDisabled)
             {
-                if (_configurationService.Get().PluginDisabled || args?.Entity == null)
-                {
-                    return;
-                }
-
-                List<Guid> failed;
-                lock (_sending)
-                {
-                    failed = _failed.Where(id => id != args.Entity.Id).ToList();
-                    _failed.Clear();
-                }
-
-                TrySend(args.Entity);
-
-                foreach (var orderId in failed)
-                {
-                    var order = _operationService.TryGetOrderById(orderId);
-
-                    if (order != null)
-                    {
-                        TrySend(order);
-                    }
-                }
+                return;
             }
-            catch (Exception e)
+
+            List<Guid> failed;
+            lock (_sending)
             {
-                _logger.Error(e, "Ошибка обработки изменения заказа: {ErMsg}", e.Message);
+                failed = _failed.Where(id => id != args.Entity.Id).ToList();
+                _failed.Clear();
+            }
+
+            TrySend(args.Entity);
+
+            foreach (var order in failed.Select(_operationService.TryGetOrderById).Where(order => order != null))
+            {
+                TrySend(order);
             }
         }
 
         private void TrySend(IOrder order)
         {
-            if (order.Status != OrderStatus.Closed || !order.IsUseOrder(_configurationService.Get()))
+            try
             {
-                return;
-            }
-
-            var isSplitOrder = order.GetParentId(_externalDataService) != null;
-
-            // Дочерний заказ считается отправленным (IsSent), пока не отправлен весь разделённый заказ
-            if (isSplitOrder ? !order.ShouldSendSplitOrder(_externalDataService) : order.IsSent(_externalDataService, _logger))
-            {
-                return;
-            }
-
-            lock (_sending)
-            {
-                if (!_sending.Add(order.Id))
+                if (order.Status != OrderStatus.Closed || !order.IsUseOrder(_configurationService.Get()))
                 {
                     return;
                 }
-            }
 
-            try
-            {
-                Send(order, isSplitOrder);
+                var isSplitOrder = order.GetParentId(_externalDataService) != null;
+
+                // Дочерний заказ IsSent всегда; для него отправка решается по ShouldSendSplitOrder
+                if (isSplitOrder ? !order.ShouldSendSplitOrder(_externalDataService) : order.IsSent(_externalDataService, _logger))
+                {
+                    return;
+                }
+
+                lock (_sending)
+                {
+                    if (!_sending.Add(order.Id))
+                    {
+                        return;
+                    }
+                }
+
+                try
+                {
+                    Send(order, isSplitOrder);
+                }
+                finally
+                {
+                    lock (_sending)
+                    {
+                        _sending.Remove(order.Id);
+                    }
+                }
             }
             catch (Exception e)
             {
                 _logger.Error(e, "Не удалось отправить заказ {Num}:{Id} в SailPlay: {ErMsg}", order.Number, order.Id, e.Message);
                 MarkFailed(order);
             }
-            finally
-            {
-                lock (_sending)
-                {
-                    _sending.Remove(order.Id);
-                }
-            }
         }
 
         private void Send(IOrder order, bool isSplitOrder)
         {
-            _logger.Information("Отправка закрытого заказа {Num}:{Id} в SailPlay{Split}", order.Number, order.Id, isSplitOrder ? " (разделённый)" : string.Empty);
+            _logger.Information("Отправка закрытого заказа {Num}:{Id} в SailPlay, разделённый: {Split}", order.Number, order.Id, isSplitOrder);
 
+            // Разделённый заказ отправляется один раз, когда закрыты все дочерние заказы (иначе SendOrder вернёт null)
             var result = _loyaltySailPlayService.SendOrder(order);
 
             if (result == null)
             {
-                if (isSplitOrder && !AllChildOrdersClosed(order))
+                if (!isSplitOrder || (_orderSplitService.GetSailPlayOrder(order)?.ChildOrderIds ?? new List<Guid>())
+                        .Select(_operationService.TryGetOrderById).All(child => child?.Status == OrderStatus.Closed))
                 {
-                    _logger.Information("Разделённый заказ {Num}:{Id} будет отправлен после закрытия всех дочерних заказов", order.Number, order.Id);
-                    return;
+                    _logger.WithoutSentry().Warning("Заказ {Num}:{Id} не отправлен в SailPlay, отправка будет повторена", order.Number, order.Id);
+                    MarkFailed(order);
                 }
 
-                _logger.WithoutSentry().Warning("SailPlay не ответил на отправку заказа {Num}:{Id}, отправка будет повторена", order.Number, order.Id);
-                MarkFailed(order);
                 return;
             }
 
@@ -157,13 +145,6 @@ namespace Plugin.App.Services.SailPlay
             }
 
             _logger.WithoutSentry().Warning("SailPlay отклонил заказ {Num}:{Id}: {Code} {Message}", order.Number, order.Id, result.StatusCode, result.Message);
-        }
-
-        private bool AllChildOrdersClosed(IOrder order)
-        {
-            var childIds = _orderSplitService.GetSailPlayOrder(order)?.ChildOrderIds ?? new List<Guid>();
-
-            return childIds.Select(_operationService.TryGetOrderById).All(child => child?.Status == OrderStatus.Closed);
         }
 
         private void MarkFailed(IOrder order)

@@ -18,6 +18,7 @@ using ReactiveUI.Fody.Helpers;
 using Resto.Front.Api.UI;
 using Serilog;
 using Splat;
+using ILogger = Serilog.ILogger;
 
 namespace Plugin.App.Wpf.ViewModels
 {

@@ -29,6 +29,7 @@ using Resto.Front.Api.Editors.Stubs;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Extensions;
 using Serilog;
+using Polly;
 
 namespace Plugin.App.Services.SailPlay
 {

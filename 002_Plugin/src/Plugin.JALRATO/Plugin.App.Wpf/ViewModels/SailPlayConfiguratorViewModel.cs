@@ -24,6 +24,7 @@ using Serilog;
 using Splat;
 using Plugin.Sdk.Wpf.Extensions;
 using Plugin.Sdk.Wpf.Interfaces;
+using ILogger = Serilog.ILogger;
 
 
 namespace Plugin.App.Wpf.ViewModels

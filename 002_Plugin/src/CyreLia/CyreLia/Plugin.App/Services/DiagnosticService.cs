@@ -100,7 +100,7 @@ namespace Plugin.App.Services
             const string diagnosticKey = "config_validation";
             var config = _configurationService.Load();
 
-            var loginClient = PluginContext.Container.Resolve<ILoginClient>(new NamedParameter("sailPlayConfig", config.FirstSailPlayAccount));
+            var loginClient = PluginContext.Container.Resolve<ILoginClient>(new Autofac.NamedParameter("sailPlayConfig", config.FirstSailPlayAccount));
 
             var diagnosticItem = new DiagnosticItem
             {

@@ -13,6 +13,7 @@ using Plugin.Sdk.Wpf.Services;
 using ReactiveUI;
 using Serilog;
 using Splat;
+using ILogger = Serilog.ILogger;
 
 namespace Plugin.App.Wpf.Views.Loyalty
 {

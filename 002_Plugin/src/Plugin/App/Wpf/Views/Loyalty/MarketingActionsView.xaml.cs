@@ -6,7 +6,6 @@ using System.Reactive.Linq;
 using System.Threading;
 using Plugin.Sdk.Wpf.Converters;
 using Plugin.App.Wpf.ViewModels.Loyalty;
-using Plugin.App.Utils;
 using Plugin.Sdk.Wpf;
 using Plugin.Sdk.Wpf.Services;
 using ReactiveUI;

@@ -1,7 +1,6 @@
 namespace Plugin.App.Models.Configs;
 
 using System.Collections.Generic;
-using Enums.SailPlay;
 using Clients.SailPlay.Models;
 using Sdk.Attributes;
 using Sdk.Interfaces;

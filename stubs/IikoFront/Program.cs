@@ -1,0 +1,27 @@
+// Stand-in for iikoFront's executable: loads the plug-in (args[0], optional module id args[1]) and reads the cashier's actions from stdin.
+using System;
+using System.Text;
+
+namespace IikoFront
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            Console.OutputEncoding = new UTF8Encoding(false);
+            using (var host = new Host())
+            {
+                host.ReadAnswer = Console.ReadLine;
+                if (args.Length > 0)
+                {
+                    try { host.LoadPlugin(args[0], args.Length > 1 ? int.Parse(args[1]) : 0); }
+                    catch (Exception e) { host.Print("[host] плагин не запущен: " + e); }
+                }
+                host.Print("iikoFront (стенд). help - список команд");
+                string line;
+                while ((line = Console.ReadLine()) != null && host.Execute(line)) { }
+            }
+            return 0;
+        }
+    }
+}
