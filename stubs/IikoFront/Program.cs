@@ -2,26 +2,23 @@
 using System;
 using System.Text;
 
-namespace IikoFront
+namespace IikoFront;
+
+public static class Program
 {
-    public static class Program
+    public static int Main(string[] args)
     {
-        public static int Main(string[] args)
+        Console.OutputEncoding = new UTF8Encoding(false);
+        using var host = new Host(Environment.GetEnvironmentVariable("IIKOFRONT_DATA"));
+        host.ReadAnswer = Console.ReadLine;
+        if (args.Length > 0)
         {
-            Console.OutputEncoding = new UTF8Encoding(false);
-            using (var host = new Host())
-            {
-                host.ReadAnswer = Console.ReadLine;
-                if (args.Length > 0)
-                {
-                    try { host.LoadPlugin(args[0], args.Length > 1 ? int.Parse(args[1]) : 0); }
-                    catch (Exception e) { host.Print("[host] плагин не запущен: " + e); }
-                }
-                host.Print("iikoFront (стенд). help - список команд");
-                string line;
-                while ((line = Console.ReadLine()) != null && host.Execute(line)) { }
-            }
-            return 0;
+            try { host.LoadPlugin(args[0], args.Length > 1 ? int.Parse(args[1]) : 0); }
+            catch (Exception e) { host.Print("[host] plug-in not started: " + e); }
         }
+        host.Print("iikoFront stand-in; help lists the commands");
+        string line;
+        while ((line = Console.ReadLine()) != null && host.Execute(line)) { }
+        return 0;
     }
 }

@@ -296,7 +296,7 @@ public sealed class OperationService : IOperationService
             {
                 if (!_host.Orders.TryGetValue(group.Key, out var state))
                     throw new EntityNotFoundException($"No order {group.Key}");
-                if (!_privileged && _host.CurrentOrderId == group.Key)
+                if (!_privileged && _host.CurrentOrderId == group.Key && !group.All(o => o.DataOnly))
                     throw new EntityAlreadyInUseException($"Order #{state.Number} is open on the terminal");
                 var stale = group.FirstOrDefault(o => !o.DataOnly && o.Revision != null && o.Revision != state.Revision);
                 if (stale != null)
@@ -359,7 +359,6 @@ public sealed class OperationService : IOperationService
 
     public IReadOnlyList<IProduct> GetActiveProducts() => _host.Products.ToList();
     public IReadOnlyList<IProductGroup> GetActiveProductGroups() => _host.Groups.ToList();
-    public IProduct GetProductById(Guid productId) => _host.Products.FirstOrDefault(p => p.Id == productId) ?? throw new EntityNotFoundException($"No product {productId}");
 
     public IReadOnlyList<IPaymentType> GetPaymentTypes() => _host.PaymentTypes.Where(t => t.IsActive).ToList();
     public string GetPaymentSystemKey(IPaymentType paymentType) => _host.PaymentTypes.FirstOrDefault(t => t.Id == paymentType?.Id)?.SystemKey;

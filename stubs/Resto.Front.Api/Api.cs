@@ -73,7 +73,6 @@ namespace Resto.Front.Api
 
         IReadOnlyList<IProduct> GetActiveProducts();
         IReadOnlyList<IProductGroup> GetActiveProductGroups();
-        IProduct GetProductById(Guid productId);
 
         IReadOnlyList<IPaymentType> GetPaymentTypes();
         string GetPaymentSystemKey(IPaymentType paymentType);

@@ -107,7 +107,6 @@ namespace Resto.Front.Api.Data.Payments
         Guid Id { get; }
         string Name { get; }
         PaymentTypeKind Kind { get; }
-        bool IsActive { get; }
     }
 
     public interface IPaymentItem : IPaymentItemStub
@@ -189,11 +188,7 @@ namespace Resto.Front.Api.Data.Security
 
 namespace Resto.Front.Api.Data.Organization
 {
-    public interface IPointOfSale
-    {
-        Guid Id { get; }
-        string Name { get; }
-    }
+    public interface IPointOfSale { }
 
     public interface IReceiptPrinter { }
 

@@ -9,6 +9,8 @@ using Clients.SailPlay.Clients;
 using Clients.SailPlay.Interfaces;
 using Clients.SailPlay.Models;
 using LazyCache;
+using LazyCache.Providers;
+using Microsoft.Extensions.Caching.Memory;
 using Plugin.App.EventsHandlers;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.Configs;
@@ -28,6 +30,7 @@ using Plugin.Sdk.Wpf.Interfaces;
 using Plugin.Sdk.Wpf.Services;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Security;
+using Resto.Front.Api.UI;
 using Serilog;
 using Server.IikoWaiter;
 using Server.IikoWaiter.Interfaces;
@@ -44,7 +47,7 @@ public sealed class SailPlayPlugin : IFrontPlugin
     private readonly IContainer _container;
     private readonly List<IDisposable> _subscriptions = new();
 
-    public SailPlayPlugin(IOperationService operationService, INotificationService notificationService, IPluginIntegrationService integrationService)
+    public SailPlayPlugin(IOperationService operationService, INotificationService notificationService, IPluginIntegrationService integrationService, IViewManager viewManager)
     {
         var logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
         var configurationService = new RemoteConfigurationService<SailPlayPluginConfig>(integrationService, logger);
@@ -54,8 +57,9 @@ public sealed class SailPlayPlugin : IFrontPlugin
         builder.RegisterInstance(operationService).As<IOperationService>();
         builder.RegisterInstance(notificationService).As<INotificationService>();
         builder.RegisterInstance(integrationService).As<IPluginIntegrationService>();
+        builder.RegisterInstance(viewManager).As<IViewManager>();
         builder.RegisterInstance(logger).As<ILogger>();
-        builder.RegisterInstance(new CachingService()).As<IAppCache>();
+        builder.RegisterInstance(new CachingService(new MemoryCacheProvider(new MemoryCache(new MemoryCacheOptions())))).As<IAppCache>();
         builder.RegisterInstance(configurationService);
         builder.RegisterInstance(sailPlayConfig);
         builder.RegisterType<GeneralConstantsService>().As<IGeneralConstantsService>().SingleInstance();

@@ -32,7 +32,11 @@ namespace Plugin.Sdk.Wpf.Services
             where TViewModel : IRoutableViewModel
         {
             if (!WpfAvailable.Value)
-                throw new InvalidOperationException($"Окно {typeof(TViewModel).Name} не может быть показано: WPF недоступен.");
+            {
+                // Headless run: the window (its view model drives WPF's dispatcher) is only announced.
+                RootScope.Resolve<IOperationService>().AddNotificationMessage($"Окно {typeof(TViewModel).Name} открыто (WPF недоступен)");
+                return;
+            }
             ModalWindows.ShowView(Scope, typeof(TViewModel), attachingType, owner, parameters);
         }
 
