@@ -72,6 +72,13 @@ public sealed class Host : IDisposable
     public Host(string dataDirectory = null, TextWriter output = null)
     {
         DataDirectory = dataDirectory ?? Path.Combine(Path.GetTempPath(), "IikoFront");
+        // iikoWaiter's server plug-in is installed here: its settings file, to which a loyalty plug-in adds its section.
+        var waiterServerConfig = Path.Combine(DataDirectory, "PluginConfigs", "WaiterServer", "WaiterServerConfig.json");
+        if (!File.Exists(waiterServerConfig))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(waiterServerConfig));
+            File.WriteAllText(waiterServerConfig, "{}");
+        }
         Output = output ?? Console.Out;
         View = new ViewManager(this);
         _cashier = new OperationService(this, -1, true);
@@ -558,7 +565,7 @@ public sealed class Host : IDisposable
         OrderState state;
         lock (Sync) state = Orders[orderId];
         var o = Snapshot(state);
-        var sb = new StringBuilder($"Order #{o.Number} ({(o is IDeliveryOrder d ? "delivery " + d.OriginName : "hall")}) {o.Status}, sum {o.FullSum:0.00}, to pay {o.ResultSum:0.00}, revision {state.Revision}");
+        var sb = new StringBuilder($"Order #{o.Number} ({(o is IDeliveryOrder d ? "delivery " + d.OriginName : "hall")}) {o.Status}, sum {o.FullSum:0.00}, to pay {o.ResultSum:0.00}, revision {state.Revision}, id {o.Id}");
         var n = 0;
         foreach (var i in o.Items.Cast<ItemView>())
         {

@@ -26,6 +26,7 @@ namespace SailPlay.Server
             public decimal Price;
             public DateTime Date;
             public List<string> Actions, Promocodes;
+            public JObject Cart;
         }
 
         private sealed class Calc
@@ -288,6 +289,11 @@ namespace SailPlay.Server
             if (level != null)
                 result["loyalty_status"] = new JArray(new JObject
                     { ["title"] = "Уровень", ["description"] = "Уровень по сумме покупок", ["value"] = level["value"], ["value_id"] = _seed["loyalty_levels"].ToList().IndexOf(level) + 1 });
+            // favourite dish: the sku the guest bought most of
+            var favourite = _purchases.Where(p => p.User == u).SelectMany(p => p.Cart["positions"]).GroupBy(r => (string)r["product"]["sku"])
+                .Where(g => g.Key != null).OrderByDescending(g => g.Sum(r => (decimal)r["quantity"])).Select(g => g.Key).FirstOrDefault();
+            if (favourite != null)
+                result["Favorite Dish"] = new JArray(new JObject { ["value"] = new JObject { ["ref_type"] = "sku", ["ref_id"] = favourite } });
             return Ok(new JObject { ["result"] = result });
         }
 
@@ -366,7 +372,7 @@ namespace SailPlay.Server
                 calc.Accrual += points;
                 rows.Add(new JObject
                 {
-                    ["num"] = p["num"], ["price"] = p["price"], ["new_price"] = p["new_price"], ["quantity"] = p["quantity"],
+                    ["num"] = p["num"], ["price"] = p["price"], ["new_price"] = paid, ["quantity"] = p["quantity"], // after promocodes and write-off
                     ["discount_points"] = p["discount_points"], ["discount_points_max"] = Math.Floor(_share * (decimal)p["new_price"]),
                     ["points"] = points, ["points_rate"] = _percent / 100,
                     ["product"] = new JObject { ["sku"] = sku, ["name"] = (string)p["name"] ?? (string)product?["name"] },
@@ -405,7 +411,7 @@ namespace SailPlay.Server
             var purchase = new Purchase
             {
                 Id = NextId(), OrderNum = orderNum, User = user, WriteOff = calc.WriteOff, Accrual = user == null ? 0 : calc.Accrual,
-                Price = calc.Paid, Date = DateTime.Now, Actions = user == null ? new List<string>() : calc.Actions, Promocodes = calc.Promocodes,
+                Price = calc.Paid, Date = DateTime.Now, Actions = user == null ? new List<string>() : calc.Actions, Promocodes = calc.Promocodes, Cart = calc.Cart,
             };
             _purchases.Add(purchase);
             if (user != null)

@@ -180,7 +180,7 @@ namespace Program.Tests
 
             Assert.Equal(ResponceStatus.Ok, calc.Status);
             Assert.Equal((450, 100), (calc.Cart.TotalDiscountPointsMax, calc.Cart.TotalDiscountPointsMaxForUser)); // half of 900; the guest has 100
-            Assert.Equal(new[] { (540m, 60m, 24m), (360m, 40m, 16m) }, calc.Cart.Positions.Select(p => (p.NewPrice, p.DiscountPoints, p.Points)));
+            Assert.Equal(new[] { (480m, 60m, 24m), (320m, 40m, 16m) }, calc.Cart.Positions.Select(p => (p.NewPrice, p.DiscountPoints, p.Points)));
             Assert.Equal(40m, calc.Cart.TotalPoints);
             Assert.Contains(calc.MarketingActionsApplied, a => a.Name.Contains("SALE10"));
             Assert.Contains(calc.PossibleMarketingActions, a => a.Alias == "big_order"); // 900 is below 1000

@@ -24,7 +24,7 @@ namespace Program.Tests
 
         public SailPlayServer Server { get; } = new SailPlayServer();
 
-        public JObject Seed { get; } = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seed.json")));
+        public JObject Seed { get; } = JObject.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(SailPlayServer).Assembly.Location), "seed.json")));
 
         public string Url => Server.Url;
 

@@ -56,6 +56,9 @@ namespace Plugin.App.Workers
             if (!config.OrderHandlingRule.SendingDeliveryOrders &&
                 !config.OrderHandlingRule.SendingDeliveryWithoutSource) return;
 
+            foreach (var order in _operationService.GetDeliveryOrders(false).Where(o => o.Status < OrderStatus.Closed))
+                _deliveryOrderCheckinService.TryApplyLoyaltyToDelivery(order);
+
             var orders= _operationService.GetDeliveryOrders(false)
                 // Только незакрытые заказы
                 .Where(o => o.Status < OrderStatus.Closed)

@@ -28,8 +28,8 @@ namespace Plugin.App.Helpers
         }
 
         private static readonly HashSet<string> _screensWithOrder = AppDomain.CurrentDomain.GetAssemblies()
-            .SelectMany(a => a.GetTypes())
-            .Where(t => typeof(IScreenWithOrder).IsAssignableFrom(t) && t.IsInterface)
+            .SelectMany(a => { try { return a.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
+            .Where(t => t.IsInterface && typeof(IScreenWithOrder).IsAssignableFrom(t))
             .Select(t => t.Name)
             .ToHashSet();
     }

@@ -358,7 +358,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                     if (userData?.StatusCode == Clients.SailPlay.Enums.ResponceStatusCode.ClientNotFound)
                     {
                         // пользователь не зарегистрирован
-                        userData = _sailPlayUserService.CreateGuest(Phone, RegistrationType.Auto);
+                        userData = _sailPlayUserService.CreateGuest(_userService.GetUserPhone(_order), RegistrationType.Auto);
                     }
 
                     if (userData == null)

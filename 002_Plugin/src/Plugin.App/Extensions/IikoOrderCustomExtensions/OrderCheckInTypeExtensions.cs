@@ -28,7 +28,7 @@ namespace Plugin.App.Extensions
 
         private static CheckInType GetCheckinType(this IOrder order, IExternalDataService externalDataService, ILogger logger)
         {
-            return CheckInType.Phone;
+            return Enum.TryParse(externalDataService.TryGetOrderExternalData(CheckInTypeKey, order), out CheckInType checkInType) ? checkInType : CheckInType.Phone;
         }
     }
 }

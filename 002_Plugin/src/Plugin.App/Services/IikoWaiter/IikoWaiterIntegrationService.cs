@@ -86,7 +86,7 @@ namespace Plugin.App.Services.IikoWaiter
                 type = CheckInType.Card;
             }
             
-            if (user == null)
+            if (user?.Status != Clients.SailPlay.Enums.ResponceStatus.Ok)
                 throw new UserFacingException("Не удалось получить информацию о госте в системе SailPlay");
 
             _orderUserService.AddUser(order, user, type, _operationService, false);

@@ -235,6 +235,16 @@ namespace Plugin.App.Wpf.Views.Loyalty
 						v => v.PointsBalanceTextBlock.Text,
 						isOffline => "---");
 
+				// Теги и акции создаются в фоне (LoadTags, LoadMarketingActions): их представления ставятся в окно через диспетчер.
+				this
+					.WhenAnyValue(x => x.ViewModel.TagsVM)
+					.Subscribe(vm => Dispatcher.Invoke(() => TagsHost.Content = vm == null ? null : new TagsView { ViewModel = vm }))
+					.DisposeWith(disposable);
+
+				this
+					.WhenAnyValue(x => x.ViewModel.MarketingActionsVM)
+					.Subscribe(vm => Dispatcher.Invoke(() => MarketingActionsHost.Content = vm == null ? null : new MarketingActionsView { ViewModel = vm }))
+					.DisposeWith(disposable);
 
 				ViewModel.InitSubscriptions(disposable);
 			});
