@@ -19,6 +19,8 @@ public static class Program
         host.Print("iikoFront stand-in; help lists the commands");
         string line;
         while ((line = Console.ReadLine()) != null && host.Execute(line)) { }
+        host.Dispose();
+        Environment.Exit(0); // requests still in flight (SailPlay unreachable) must not keep Mono from exiting
         return 0;
     }
 }
