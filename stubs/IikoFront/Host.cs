@@ -8,6 +8,8 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Common;
@@ -45,6 +47,7 @@ public sealed class Host : IDisposable
     public readonly Named PointOfSale = new() { Name = "Main till" };
     public readonly Named Printer = new() { Name = "Receipt printer" };
     public const int RestaurantId = 1;
+    public const int YandexQuickPayModule = 21016318;
 
     public readonly ViewManager View;
     public readonly string DataDirectory;
@@ -96,6 +99,8 @@ public sealed class Host : IDisposable
         P("10", "Круассан", 120, food); P("11", "Сэндвич", 250, food);
         P("100", "Сироп ванильный", 30, extras, true); P("101", "Сироп карамельный", 30, extras, true);
         P("20", "Кофе в зёрнах", 900, shop);
+        // service dishes of a restaurant set up for the SailPlay plug-in (delivery orders): the promocode in the comment, the points write-off
+        P("900", "Промокод SailPlay", 0, food); P("901", "Списание баллов SailPlay", 0, food);
         PaymentTypes.Add(new PaymentType { Name = "Наличные", Kind = PaymentTypeKind.Cash });
         PaymentTypes.Add(new PaymentType { Name = "Банковская карта", Kind = PaymentTypeKind.Card });
         PaymentTypes.Add(new PaymentType { Name = "Бонусы SailPlay", Kind = PaymentTypeKind.External, SystemKey = "sp_points" });
@@ -106,6 +111,30 @@ public sealed class Host : IDisposable
         guest.PhoneList.Add(new Contact { Value = "+79990000001", IsMain = true });
         guest.EmailList.Add(new Contact { Value = "ivan@example.com", IsMain = true });
         Clients[guest.Id] = guest;
+        StartYandexQuickPay();
+    }
+
+    // Stand-in for the YandexQuickPay plug-in (module 21016318) installed on this terminal: the id of its payment type,
+    // and AddTokenToOrder, which keeps a payment token with its open order and guest (private external data of the module).
+    private void StartYandexQuickPay()
+    {
+        var yandex = new OperationService(this, YandexQuickPayModule, true);
+        var paymentTypeId = PaymentTypes.First(t => t.SystemKey == "yandex_pay").Id;
+        byte[] Json(object value) => Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(value));
+        RegisterExternalOperation(YandexQuickPayModule, "YandexQuickPay", "GetPaymentTypeId", _ => Json(paymentTypeId));
+        RegisterExternalOperation(YandexQuickPayModule, "YandexQuickPay", "AddTokenToOrder", a =>
+        {
+            var token = JObject.Parse(Encoding.UTF8.GetString(a.data));
+            var order = yandex.TryGetOrderById((Guid)token["order_id"]);
+            if (order == null || order.Status > OrderStatus.Bill)
+                return Json(new { IsSuccess = false, ErrorMessage = $"No open order {token["order_id"]}" });
+            var session = new EditSession(this, YandexQuickPayModule);
+            session.SetData("YandexQuickPay.token", (string)token["sale_token"], false, order);
+            session.SetData("YandexQuickPay.guest", (string)token["client_id"] ?? "-", false, order);
+            yandex.SubmitChanges(session, new Credentials(CurrentUser));
+            Print($"[YandexQuickPay] token kept for order #{order.Number}");
+            return Json(new { IsSuccess = true });
+        });
     }
 
     internal static string Digits(string s) => new((s ?? "").Where(char.IsDigit).ToArray());
@@ -582,7 +611,7 @@ public sealed class Host : IDisposable
         return sb.ToString();
     }
 
-    private const string Help = "order | delivery [phone] [origin] | edit [number] | add <number> [amount] [comment] | mod <number> [amount] | del <index> | client <phone> [name] | scan <code> | pay | paywith <type> [sum] | unpay <index> | bill | unbill | close | back | button <caption> | buttons | show [number] | orders | menu | payments | clients | messages | answer <text> | extop <module> <service> <operation> [payload] | quit";
+    private const string Help = "order | delivery [phone] [origin] | edit [number] | add <number> [amount] [comment] | mod <number> [amount] | del <index> | client <phone> [name] | data <key> <value> | scan <code> | pay | paywith <type> [sum] | unpay <index> | bill | unbill | close | back | button <caption> | buttons | show [number] | orders | menu | payments | clients | messages | answer <text> | extop <module> <service> <operation> [payload] | quit";
 
     // One typed cashier action; false on quit.
     public bool Execute(string line)
@@ -606,6 +635,7 @@ public sealed class Host : IDisposable
                 case "mod": AddModifier(w[1], Num(2) ?? 1); break;
                 case "del": RemoveItem(int.Parse(w[1])); break;
                 case "client": SetClient(w[1], Rest(2)); break;
+                case "data": Cashier((s, o) => s.SetData(w[1], Rest(2), true, o)); break; // a public entry, as another plug-in (iikoWaiter) writes it
                 case "scan": Scan(text.Substring(4).Trim()); break;
                 case "pay": GoToPayment(); break;
                 case "paywith": PayWith(string.Join(" ", w.Skip(1).Take(w.Length - (IsNum(w.Length - 1) && w.Length > 2 ? 2 : 1))), w.Length > 2 ? Num(w.Length - 1) : null); break;

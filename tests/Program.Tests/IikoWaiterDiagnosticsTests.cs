@@ -131,8 +131,19 @@ namespace Program.Tests
             using var plugin = WaiterPlugin(first);
             Assert.True(Listens(first));
 
-            Save(plugin, c => c.IikoWaiterServerConfig.Port = second);
-            Assert.Equal((false, true), (Listens(first), Listens(second)));
+            var log = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                Save(plugin, c => c.IikoWaiterServerConfig.Port = second);
+                Assert.Equal((false, true), (Listens(first), Listens(second)));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.DoesNotContain("Ошибка сервера IikoWaiter", log.ToString()); // the stopped server's thread ends quietly
             Assert.Equal($"http://127.0.0.1:{second}", (string)ExternalLoyalty(plugin)["Url"]);
 
             Save(plugin, c => c.IikoWaiterServerConfig.Enabled = false);

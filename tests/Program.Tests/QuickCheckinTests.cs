@@ -5,7 +5,6 @@ using System.Text;
 using Clients.SailPlay.Enums;
 using Clients.SailPlay.Params;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Plugin.App.Interfaces;
 using Xunit;
 using static Program.Tests.SailPlayServerFixture;
@@ -41,18 +40,6 @@ namespace Program.Tests
         private static int Count(PluginHost plugin, string message) => plugin.Host.Messages.Count(m => m == message);
 
         private const string LoyaltyWindow = "notification: Окно LoyaltyViewModel открыто (WPF недоступен)";
-
-        // The YandexQuickPay plug-in's AddTokenToOrder, as a second plug-in registers it: keeps what it got, answers `answer`.
-        private static List<JObject> AddToken(PluginHost plugin, bool answer)
-        {
-            var received = new List<JObject>();
-            plugin.Host.RegisterExternalOperation(YandexQuickPay, "YandexQuickPay", "AddTokenToOrder", a =>
-            {
-                received.Add(JObject.Parse(Encoding.UTF8.GetString(a.data)));
-                return Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { IsSuccess = answer }));
-            });
-            return received;
-        }
 
         [Fact]
         public void P2_QuickCheckinScanRegistersGuestAddsPromocodeAndOpensLoyaltyWindow()
@@ -147,16 +134,13 @@ namespace Program.Tests
         public void P3_YaqrCodeHandsTokenWithGuestToYandexQuickPayAndLoyaltyCheckInMarksOrderReady()
         {
             using var plugin = Order(new PluginHost(_sailPlay));
-            var received = AddToken(plugin, true);
             var code = "YAQRtoken-1" + Code(NewPhone());
 
             Assert.True(plugin.Host.Scan(code));
 
             var order = plugin.Host.CurrentOrder;
-            var token = received.Single();
-            Assert.Equal(code, (string)token["sale_token"]);
-            Assert.Equal(order.Id, (Guid)token["order_id"]);
-            Assert.Equal(order.CustomerIds.Single(), (Guid)token["client_id"]);
+            Assert.Contains($"data YandexQuickPay.token = {code} (private)", Describe(plugin));
+            Assert.Contains($"data YandexQuickPay.guest = {order.CustomerIds.Single()} (private)", Describe(plugin));
             Assert.Contains("data ready_to_ya_pay = True", Describe(plugin));
             Assert.Equal(1, Count(plugin, "notification: Токен оплаты успешно сохранён"));
 
@@ -167,40 +151,37 @@ namespace Program.Tests
             Assert.Contains("data ready_to_ya_pay = True", Describe(plugin));
         }
 
-        [Theory]
-        [InlineData(null, "error: Не удалось передать токен в YandexQuickPay.")]
-        [InlineData(false, "error: YandexQuickPay не подтвердил приём токена оплаты.")]
-        public void P3_TokenNotTakenByYandexQuickPayShowsError(bool? answer, string message)
+        [Fact]
+        public void P3_TokenOfAClosedOrderRefusedByYandexQuickPayShowsError()
         {
             using var plugin = Order(new PluginHost(_sailPlay));
-            if (answer != null) AddToken(plugin, answer.Value);
+            var order = plugin.Host.CurrentOrder;
+            plugin.Host.Close();
 
-            Assert.True(plugin.Host.Scan("YAQRtoken-2" + Code(NewPhone())));
+            plugin.Resolve<ICpqrHandleService>().InvokeCpqr("YAQRtoken-2", order, null);
 
-            Assert.Equal(1, Count(plugin, message));
-            Assert.Single(plugin.Host.CurrentOrder.CustomerIds);
+            Assert.Equal(1, Count(plugin, "error: YandexQuickPay не подтвердил приём токена оплаты."));
+            Assert.DoesNotContain("YandexQuickPay.token", plugin.Host.Describe(order.Id));
         }
 
         [Fact]
         public void P3_LoyaltyWindowScansAndPaymentTypeGoThroughYandexQuickPay()
         {
             using var plugin = Order(new PluginHost(_sailPlay));
-            var received = AddToken(plugin, true);
             var cpqr = plugin.Resolve<ICpqrHandleService>();
             var order = plugin.Host.CurrentOrder;
 
             // a bare token goes to YandexQuickPay without a guest; a quick check-in comes back to be checked in
             Assert.Null(cpqr.OnScan("YAQRtoken-3", order));
-            Assert.Equal("YAQRtoken-3", (string)received.Single()["sale_token"]);
-            Assert.Equal(JTokenType.Null, received.Single()["client_id"].Type);
+            Assert.Contains("data YandexQuickPay.token = YAQRtoken-3 (private)", Describe(plugin));
+            Assert.Contains("data YandexQuickPay.guest = - (private)", Describe(plugin));
             var phone = NewPhone();
             Assert.Equal(phone, cpqr.OnScan("YAQRtoken-4" + Code(phone), order).GuestInfo.PhoneNumber);
             Assert.Null(cpqr.OnScan("YAQRtoken-5" + Code(null, "SALE10"), order));
             Assert.Equal(1, Count(plugin, "error: YAQR содержит некорректные данные быстрого чекина."));
-            Assert.Single(received);
+            Assert.Contains("data YandexQuickPay.token = YAQRtoken-3 (private)", Describe(plugin));
 
             var yandexPay = plugin.Host.PaymentTypes.Single(t => t.SystemKey == "yandex_pay");
-            plugin.Host.RegisterExternalOperation(YandexQuickPay, "YandexQuickPay", "GetPaymentTypeId", _ => Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(yandexPay.Id)));
             Assert.Equal(yandexPay.Id, plugin.Resolve<IOrderPaymentService>().GetYandexQuickPayPaymentType().Id);
         }
     }

@@ -51,6 +51,8 @@ namespace Program.Tests
             var window = Window<T>(new NamedParameter("viewManager", plugin.Host.View));
             if (window is SailPlayConfiguratorViewModel settings)
                 await settings.LoadCommand.IsExecuting.FirstAsync(executing => !executing); // the load the window starts
+            if (window is OrderSendParametersViewModel send)
+                await send.WhenAnyValue(x => x.SourceForSendingList).FirstAsync(list => list != null); // the load's last value
             return window;
         }
 

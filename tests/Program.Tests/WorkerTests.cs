@@ -86,9 +86,14 @@ namespace Program.Tests
             using var plugin = new PluginHost(_sailPlay,
                 "{\"OrderHandlingRule\": {\"SendingDeliveryOrders\": " + sendingDelivery.ToString().ToLower() + ", \"SendingDeliveryWithoutSource\": true}}");
             var host = plugin.Host;
-            host.Products.Add(new HostProduct { Number = "900", Name = "Промокод SailPlay", Parent = host.Groups[1] });
-            host.Products.Add(new HostProduct { Number = "901", Name = "Списание баллов SailPlay", Parent = host.Groups[1] });
-            var order = host.CreateDeliveryOrder(NewPhone());
+            var phone = NewPhone(); // a guest with 100 points (a 1000 purchase: 50 accrued, 50 for the big order)
+            _sailPlay.Clients().Users.CreateUser(new Dictionary<UserIdParam, object> { [UserIdParam.UserPhone] = phone });
+            _sailPlay.Clients().Purchases.CreatePurchase(new Dictionary<CreatePurchaseParam, object>
+            {
+                [CreatePurchaseParam.OrderNum] = "seed " + phone,
+                [CreatePurchaseParam.Cart] = new Dictionary<int, CartProduct> { [1] = new CartProduct { Sku = "seed", Price = 1000, Quantity = 1 } }
+            }, ByPhone(phone));
+            var order = host.CreateDeliveryOrder(phone);
             host.AddProduct("1");
             host.AddProduct("900", 1, "sale10");
             host.AddProduct("901");
@@ -108,6 +113,8 @@ namespace Program.Tests
 
             Assert.Equal(new[] { "1" }, Numbers());
             Assert.Equal(new[] { "SALE10" }, promocodes);
+            // the write-off as the sp_points payment: half of the cart after SALE10 (162)
+            Assert.Equal(new[] { ("sp_points", 81m) }, host.Operations.GetOrderById(order.Id).Payments.Select(p => (host.Operations.GetPaymentSystemKey(p.Type), p.Sum)));
 
             // the removal is recorded: a service product added later stays
             host.Edit(order.Number);
@@ -115,6 +122,11 @@ namespace Program.Tests
             host.Back();
             worker.Elapsed();
             Assert.Equal(new[] { "1", "901" }, Numbers());
+
+            // closing writes the points off in SailPlay (PointProcessor.Pay), 5 % of the rest (81) accrued
+            host.Edit(order.Number);
+            Assert.True(host.Close());
+            Assert.Equal(23m, _sailPlay.Clients().Users.GetUserInfo(ByPhone(phone)).Data.Points.Confirmed);
         }
 
         [Fact]

@@ -32,7 +32,9 @@ namespace Plugin.Sdk.Wpf.Abstraction.ModalDialogApi
                 using (var scope = parentScope.BeginLifetimeScope())
                 {
                     var window = CreateWindow(attachingType, owner);
-                    var screen = new AppRouterScreen(scope, new SynchronizationContextScheduler(new DispatcherSynchronizationContext(window.Dispatcher)))
+                    // as ReactiveUI's WPF platform does: commands and bindings report on the window's dispatcher
+                    RxApp.MainThreadScheduler = new SynchronizationContextScheduler(new DispatcherSynchronizationContext(window.Dispatcher));
+                    var screen = new AppRouterScreen(scope, RxApp.MainThreadScheduler)
                         { View = window };
                     using (screen.Router.CurrentViewModel.Subscribe(vm => window.Content = vm == null ? null : ViewResolver.ResolveView(scope, vm)))
                     {

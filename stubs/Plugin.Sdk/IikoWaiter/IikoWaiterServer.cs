@@ -28,7 +28,7 @@ namespace Server.IikoWaiter
         private readonly object _sync = new object();
         private readonly IIikoWaiterIntegrationService _integrationService;
         private readonly ILogger _logger;
-        private HttpListener _listener;
+        private volatile HttpListener _listener;
 
         public IikoWaiterServer(IIikoWaiterIntegrationService integrationService, ILogger logger)
         {
@@ -81,8 +81,10 @@ namespace Server.IikoWaiter
                     return;
                 }
 
-                _listener.Close();
+                // Listen ends once its listener is no longer the current one (under Mono IsListening may stay true after Close)
+                var listener = _listener;
                 _listener = null;
+                listener.Close();
                 _logger.Information("Сервер IikoWaiter на {Prefix} остановлен", Prefix);
             }
         }
@@ -105,7 +107,7 @@ namespace Server.IikoWaiter
                 {
                     context = listener.GetContext();
                 }
-                catch (Exception) when (!listener.IsListening)
+                catch (Exception) when (!listener.IsListening || _listener != listener)
                 {
                     return;
                 }
