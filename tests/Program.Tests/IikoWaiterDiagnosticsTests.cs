@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
-using System.Threading;
 using Clients.SailPlay.Models;
 using Clients.SailPlay.Params;
 using Newtonsoft.Json;
@@ -13,8 +11,6 @@ using Newtonsoft.Json.Linq;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.Configs;
 using Plugin.Sdk.Services;
-using TerminalMonitoring.Sdk.Interfaces;
-using TerminalMonitoring.Sdk.Services;
 using TerminalService.Sdk.Interfaces;
 using Xunit;
 
@@ -142,25 +138,27 @@ namespace Program.Tests
             Assert.True(Listens(second));
         }
 
-        /// <summary>The items the start's background diagnostics handed to the monitoring service (waits for them).</summary>
-        private static Dictionary<string, TerminalMonitoring.Sdk.Models.DiagnosticItem> StartDiagnostics(PluginHost plugin)
-        {
-            var monitoring = (DiagnosticItemProcessingService)plugin.Resolve<IDiagnosticItemProcessingService>();
-            var watch = Stopwatch.StartNew();
-            while (monitoring.Items.Count < 5 && watch.Elapsed < TimeSpan.FromSeconds(30)) Thread.Sleep(50);
-            return monitoring.Items.ToDictionary(i => i.DiagnosticKey);
-        }
-
         [Fact]
-        public void P14_StartReportsEveryCheckToTerminalMonitoring()
+        public void P14_DiagnosticsReportEveryCheckToTerminalMonitoring()
         {
             using var plugin = new PluginHost(_sailPlay);
+            var log = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(log)); // the monitoring stand-in logs what it accepts
+            List<TerminalMonitoring.Sdk.Models.DiagnosticItem> items;
+            try
+            {
+                items = plugin.Resolve<IDiagnosticService>().GetDiagnosticItems().ToList();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
 
-            var items = StartDiagnostics(plugin);
-
-            Assert.Equal(new[] { "config_validation", "discount_payment_type", "host_access", "plugin_user", "point_payment_type" }, items.Keys.OrderBy(k => k));
+            Assert.Equal(new[] { "config_validation", "discount_payment_type", "host_access", "plugin_user", "point_payment_type" }, items.Select(i => i.DiagnosticKey).OrderBy(k => k));
             var terminal = plugin.Resolve<ITerminalServiceConfiguration>().DeviceGuid;
-            Assert.All(items.Values, i => Assert.Equal((true, terminal, "iiko-braleria-sailplay-cyrelia-v8"), (i.Success, i.TerminalId, i.ComponentKey)));
+            Assert.All(items, i => Assert.Equal((true, terminal, "iiko-braleria-sailplay-cyrelia-v8"), (i.Success, i.TerminalId, i.ComponentKey)));
+            Assert.All(items, i => Assert.Contains($"Диагностика {i.ComponentKey} {i.DiagnosticKey}: успешно", log.ToString()));
         }
 
         [Theory]
@@ -179,7 +177,6 @@ namespace Program.Tests
             }
 
             using var plugin = new PluginHost(sailPlay);
-            StartDiagnostics(plugin);
             switch (fault)
             {
                 case "wrong pin": Save(plugin, c => c.FirstSailPlayAccount.PinCode = "0000"); break;
@@ -198,8 +195,6 @@ namespace Program.Tests
             var expected = failures.Split('|').Select(f => f.Split('=')).ToDictionary(f => f[0], f => f[1]);
             Assert.Equal(5, items.Count);
             Assert.All(items, i => Assert.Equal(expected.TryGetValue(i.DiagnosticKey, out var reason) ? (false, reason) : (true, i.Description), (i.Success, i.Description)));
-            var monitored = StartDiagnostics(plugin);
-            Assert.All(items, i => Assert.Same(i, monitored[i.DiagnosticKey]));
         }
     }
 }

@@ -300,7 +300,7 @@ namespace Program.Tests
         [InlineData("8-12", "123456789012", true)]
         public void P4_CheckinCardLengthFollowsTheSettingsRange(string range, string card, bool valid)
         {
-            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+            var path = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             var config = new RemoteConfigurationService<SailPlayPluginConfig>(path, new LoggerConfiguration().CreateLogger());
             config.Save(new SailPlayPluginConfig { RangeCountCharCardNumber = range });
             try
@@ -309,7 +309,7 @@ namespace Program.Tests
             }
             finally
             {
-                File.Delete(path);
+                Directory.Delete(path, true);
             }
         }
 

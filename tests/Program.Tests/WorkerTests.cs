@@ -11,8 +11,6 @@ using Plugin.App.Interfaces;
 using Plugin.App.Models.SailPlay;
 using Plugin.App.Workers;
 using Resto.Front.Api.Data.Orders;
-using TerminalMonitoring.Sdk.Interfaces;
-using TerminalMonitoring.Sdk.Services;
 using Xunit;
 using static Program.Tests.SailPlayServerFixture;
 using CartProduct = Clients.SailPlay.Models.Product;
@@ -170,9 +168,9 @@ namespace Program.Tests
             var host = plugin.Host;
             var clients = sailPlay.Clients();
             string Sku(HostProduct product) => byId ? product.Id.ToString() : product.Number;
-            // the start's background sync ends before its diagnostics; a sync of ours then sends what it could not
-            var diagnostics = (DiagnosticItemProcessingService)plugin.Resolve<IDiagnosticItemProcessingService>();
-            WaitFor(() => diagnostics.Items.Count > 0);
+            // the start's background sync has sent every product (it keeps what it sent in the cache); a sync of ours then sends nothing new
+            var cache = plugin.Resolve<IAppCache>();
+            WaitFor(() => host.Products.All(p => cache.Get<string>(Plugin.Constants.SailPlayBasketProductFingerprintKeyPrefix + Sku(p)) != null));
             var basketService = plugin.Resolve<ISailPlayBasketService>();
             basketService.SendNomenclature();
 

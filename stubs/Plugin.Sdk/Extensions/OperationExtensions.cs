@@ -10,28 +10,23 @@ namespace Plugin.Sdk.Extensions.Operations
     public static class OperationExtensions
     {
         /// Registers the plug-in's operation serviceName/operationName; the handler's exceptions are logged and passed to the caller.
+        /// Each call's data and answer are logged (the plug-in's one caller passes logData: true).
         public static IDisposable RegisterExternalOperation<TRequest, TResponse>(this IOperationService operationService,
             string serviceName, string operationName,
             Func<(TRequest request, string login, int restaurantId, Guid sessionId), TResponse> handler,
-            ILogger logger, bool logData = false)
+            ILogger logger, bool logData)
         {
             logger ??= Log.Logger;
             var registration = operationService.RegisterExternalOperation(serviceName, operationName, args =>
             {
                 var json = args.data == null ? null : Encoding.UTF8.GetString(args.data);
-                if (logData)
-                {
-                    logger.Information("Вызов внешней операции {Service}.{Operation} от {Login}: {Data}", serviceName, operationName, args.login, json);
-                }
+                logger.Information("Вызов внешней операции {Service}.{Operation} от {Login}: {Data}", serviceName, operationName, args.login, json);
 
                 try
                 {
                     var request = string.IsNullOrEmpty(json) ? default : JsonConvert.DeserializeObject<TRequest>(json);
                     var response = JsonConvert.SerializeObject(handler((request, args.login, args.restaurantId, args.sessionId)));
-                    if (logData)
-                    {
-                        logger.Information("Ответ внешней операции {Service}.{Operation}: {Data}", serviceName, operationName, response);
-                    }
+                    logger.Information("Ответ внешней операции {Service}.{Operation}: {Data}", serviceName, operationName, response);
 
                     return Encoding.UTF8.GetBytes(response);
                 }

@@ -1,9 +1,9 @@
 // Stand-in for the maker's iikoWaiter server library (Server.IikoWaiter): an HttpListener on host:port routing iikoWaiter's JSON requests to the plug-in.
 //   POST   /orders/{orderId}/checkin         {"value": phone or card}  -> CheckinResponse
-//   DELETE /orders/{orderId}/checkin  (or POST /orders/{orderId}/checkin/cancel) -> {}
+//   DELETE /orders/{orderId}/checkin                                   -> {}
 //   GET    /orders/{orderId}/loyalty                                   -> LoyaltyResponse (null when no guest)
 //   GET    /orders/{orderId}/payment-limits                            -> PaymentLimitsResponse
-// Errors answer {"message": ...}: 400 UserFacingException or bad request, 404 OrderNotFoundException or unknown path, 405, 500.
+// Errors answer {"message": ...}: 400 UserFacingException or bad request, 404 OrderNotFoundException or unknown path, 500.
 using System;
 using System.IO;
 using System.Net;
@@ -35,8 +35,6 @@ namespace Server.IikoWaiter
             _integrationService = integrationService;
             _logger = logger ?? Log.Logger;
         }
-
-        public bool IsRunning => _listener != null;
 
         public string Prefix { get; private set; }
 
@@ -189,18 +187,12 @@ namespace Server.IikoWaiter
 
                     return (200, _integrationService.CheckIn(orderId, checkin) ?? new CheckinResponse());
                 case "checkin" when method == "DELETE":
-                case "checkin/cancel" when method == "POST":
                     _integrationService.CancelCheckIn(orderId);
                     return (200, new CheckinResponse());
                 case "loyalty" when method == "GET":
                     return (200, _integrationService.GetLoyalty(orderId));
                 case "payment-limits" when method == "GET":
                     return (200, _integrationService.GetPaymentLimits(orderId));
-                case "checkin":
-                case "checkin/cancel":
-                case "loyalty":
-                case "payment-limits":
-                    return (405, new ErrorResponse { Message = $"Метод {method} не поддерживается" });
                 default:
                     return (404, new ErrorResponse { Message = "Метод не найден" });
             }

@@ -20,8 +20,6 @@ namespace Server.IikoWaiter.Interfaces
     /// The HTTP server iikoWaiter calls.
     public interface IIikoWaiterServer
     {
-        bool IsRunning { get; }
-
         void Start(string host, int port);
 
         void Stop();
@@ -90,9 +88,6 @@ namespace Server.IikoWaiter.Exceptions
         public OrderNotFoundException(Guid orderId)
             : base($"Заказ {orderId} не найден")
         {
-            OrderId = orderId;
         }
-
-        public Guid OrderId { get; }
     }
 }

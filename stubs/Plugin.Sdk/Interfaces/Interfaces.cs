@@ -1,5 +1,4 @@
 // Stand-in for the maker's plug-in SDK (Plugin.Sdk.Interfaces): the services and markers the plug-in's classes use.
-using System;
 using Plugin.Sdk.Models.CacheOptions;
 using Resto.Front.Api.Data.Menu;
 using Resto.Front.Api.Data.Orders;
@@ -15,13 +14,8 @@ namespace Plugin.Sdk.Interfaces
     }
 
     /// A background worker created at the plug-in's start.
-    public interface IWorker : IDisposable
+    public interface IWorker
     {
-        string Name { get; }
-
-        void Start();
-
-        void Stop();
     }
 
     /// A handler of the host's notifications created at the plug-in's start.

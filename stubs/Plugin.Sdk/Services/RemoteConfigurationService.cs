@@ -16,12 +16,10 @@ namespace Plugin.Sdk.Services
         private readonly ILogger _logger;
         private T _current;
 
-        /// <param name="path">the config folder (the file is "{T}.json" in it) or the path of a .json file</param>
+        /// <param name="path">the config folder (the file is "{T}.json" in it)</param>
         public RemoteConfigurationService(string path, ILogger logger)
         {
-            FilePath = string.Equals(Path.GetExtension(path), ".json", StringComparison.OrdinalIgnoreCase)
-                ? path
-                : Path.Combine(path, typeof(T).Name + ".json");
+            FilePath = Path.Combine(path, typeof(T).Name + ".json");
             _logger = logger ?? Log.Logger;
         }
 

@@ -1,8 +1,5 @@
 // Stand-in for the maker's terminal monitoring SDK (TerminalMonitoring.Sdk): diagnostic results of a terminal's plug-in.
 using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Linq;
 using Serilog;
 using TerminalMonitoring.Sdk.Interfaces;
 using TerminalMonitoring.Sdk.Models;
@@ -37,10 +34,9 @@ namespace TerminalMonitoring.Sdk.Interfaces
 
 namespace TerminalMonitoring.Sdk.Services
 {
-    /// Keeps the latest result of each check (component and key) and logs every accepted one.
+    /// Logs every accepted result of a check (component and key).
     public class DiagnosticItemProcessingService : IDiagnosticItemProcessingService
     {
-        private readonly ConcurrentDictionary<string, DiagnosticItem> _items = new ConcurrentDictionary<string, DiagnosticItem>();
         private readonly ILogger _logger;
 
         public DiagnosticItemProcessingService(ILogger logger)
@@ -48,16 +44,12 @@ namespace TerminalMonitoring.Sdk.Services
             _logger = logger ?? Log.Logger;
         }
 
-        public IReadOnlyList<DiagnosticItem> Items => _items.Values.OrderBy(i => i.ExecutionTime).ToList();
-
         public void AcceptModel(DiagnosticItem item)
         {
             if (item == null)
             {
                 throw new ArgumentNullException(nameof(item));
             }
-
-            _items[$"{item.ComponentKey}/{item.DiagnosticKey}"] = item;
 
             if (item.Success)
             {

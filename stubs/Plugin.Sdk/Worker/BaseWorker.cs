@@ -22,8 +22,6 @@ namespace Awesome.Worker.Base
 
         public TimeSpan Interval { get; }
 
-        public bool IsRunning => _timer != null;
-
         protected ILogger Logger { get; }
 
         public abstract void Elapsed();
