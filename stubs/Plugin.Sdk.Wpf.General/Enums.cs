@@ -3,7 +3,6 @@ namespace Plugin.Sdk.Wpf.Enums
 {
     public enum ProcessAttachingType
     {
-        None,
         Process
     }
 }

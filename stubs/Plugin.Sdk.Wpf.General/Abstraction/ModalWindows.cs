@@ -17,21 +17,20 @@ using Plugin.Sdk.Wpf.Interfaces;
 using Plugin.Sdk.Wpf.Services;
 using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
-using Splat;
 
 namespace Plugin.Sdk.Wpf.Abstraction.ModalDialogApi
 {
     public static class ModalWindows
     {
         // Resolves the view model into a new window's AppRouterScreen and shows its IViewFor<> view until the window closes.
-        public static void ShowView(ILifetimeScope parentScope, Type viewModelType, ProcessAttachingType attachingType, object owner, IEnumerable<Parameter> parameters)
+        public static void ShowView(ILifetimeScope parentScope, Type viewModelType, ProcessAttachingType attachingType, IEnumerable<Parameter> parameters)
         {
             RunOnSta(() =>
             {
                 WpfPlatform.Register();
                 using (var scope = parentScope.BeginLifetimeScope())
                 {
-                    var window = CreateWindow(attachingType, owner);
+                    var window = CreateWindow(attachingType);
                     var screen = new AppRouterScreen(scope, new SynchronizationContextScheduler(new DispatcherSynchronizationContext(window.Dispatcher)))
                         { View = window };
                     using (screen.Router.CurrentViewModel.Subscribe(vm => window.Content = vm == null ? null : ViewResolver.ResolveView(scope, vm)))
@@ -50,7 +49,7 @@ namespace Plugin.Sdk.Wpf.Abstraction.ModalDialogApi
             var pressed = -1;
             RunOnSta(() =>
             {
-                var window = CreateWindow(ProcessAttachingType.Process, null);
+                var window = CreateWindow(ProcessAttachingType.Process);
                 window.Title = title;
                 var panel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
                 for (var i = 0; i < buttons.Length; i++)
@@ -77,7 +76,7 @@ namespace Plugin.Sdk.Wpf.Abstraction.ModalDialogApi
             return pressed;
         }
 
-        private static Window CreateWindow(ProcessAttachingType attachingType, object owner)
+        private static Window CreateWindow(ProcessAttachingType attachingType)
         {
             var window = new Window
             {
@@ -88,19 +87,8 @@ namespace Plugin.Sdk.Wpf.Abstraction.ModalDialogApi
                 ShowInTaskbar = false,
                 Topmost = true
             };
-            var resources = Locator.Current?.GetService<ResourceService>();
-            if (resources != null)
-            {
-                resources.SetTheme(window.Resources);
-                window.SetResourceReference(Control.BackgroundProperty, ResourceService.BackgroundBrushKey);
-            }
-
             var helper = new WindowInteropHelper(window);
-            if (owner is Window ownerWindow)
-                helper.Owner = ownerWindow.Dispatcher.Invoke(() => new WindowInteropHelper(ownerWindow).Handle);
-            else if (owner is IntPtr handle)
-                helper.Owner = handle;
-            else if (attachingType == ProcessAttachingType.Process)
+            if (attachingType == ProcessAttachingType.Process)
                 helper.Owner = Process.GetCurrentProcess().MainWindowHandle;
             if (helper.Owner != IntPtr.Zero)
                 window.WindowStartupLocation = WindowStartupLocation.CenterOwner;

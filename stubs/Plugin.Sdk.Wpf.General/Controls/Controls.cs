@@ -82,9 +82,6 @@ namespace Plugin.Sdk.Wpf.Controls
 
     public class WaitBorder : Border
     {
-        public static readonly DependencyProperty TextProperty = DependencyProperty.Register(
-            nameof(Text), typeof(string), typeof(WaitBorder), new PropertyMetadata("Загрузка…", (d, e) => ((WaitBorder)d)._text.Text = (string)e.NewValue));
-
         private readonly TextBlock _text = new TextBlock
             { Text = "Загрузка…", HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
 
@@ -92,12 +89,6 @@ namespace Plugin.Sdk.Wpf.Controls
         {
             Background = new SolidColorBrush(Color.FromArgb(0x80, 0x80, 0x80, 0x80));
             Child = _text;
-        }
-
-        public string Text
-        {
-            get => (string)GetValue(TextProperty);
-            set => SetValue(TextProperty, value);
         }
     }
 }

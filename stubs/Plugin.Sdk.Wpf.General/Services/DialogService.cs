@@ -37,7 +37,7 @@ namespace Plugin.Sdk.Wpf.Services
                 RootScope.Resolve<IOperationService>().AddNotificationMessage($"Окно {typeof(TViewModel).Name} открыто (WPF недоступен)");
                 return;
             }
-            ModalWindows.ShowView(Scope, typeof(TViewModel), attachingType, owner, parameters);
+            ModalWindows.ShowView(Scope, typeof(TViewModel), attachingType, parameters);
         }
 
         public TViewModel Navigate<TViewModel>(IScreen screen, params Parameter[] parameters) where TViewModel : IRoutableViewModel

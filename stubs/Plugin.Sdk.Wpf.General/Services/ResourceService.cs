@@ -1,4 +1,4 @@
-// Stand-in for the maker's WPF SDK (Plugin.Sdk.Wpf.Services): light/dark theme put into a view's resources.
+// Stand-in for the maker's WPF SDK (Plugin.Sdk.Wpf.Services): the light theme put into a view's resources.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -10,12 +10,10 @@ namespace Plugin.Sdk.Wpf.Services
         public const string BackgroundBrushKey = "PluginBackgroundBrush";
         public const string ForegroundBrushKey = "PluginForegroundBrush";
 
-        public bool DarkMode { get; set; }
-
         public void SetTheme(ResourceDictionary resources)
         {
-            var foreground = DarkMode ? Brushes.WhiteSmoke : Brushes.Black;
-            var background = DarkMode ? new SolidColorBrush(Color.FromRgb(0x2D, 0x2D, 0x30)) : Brushes.White;
+            var foreground = Brushes.Black;
+            var background = Brushes.White;
             resources[BackgroundBrushKey] = background;
             resources[ForegroundBrushKey] = foreground;
             resources[typeof(TextBlock)] = new Style(typeof(TextBlock)) { Setters = { new Setter(TextBlock.ForegroundProperty, foreground) } };
