@@ -351,7 +351,7 @@ public sealed class Host : IDisposable
             EditSession.Require(state, OrderStatus.New, OrderStatus.Bill);
             CurrentOrderId = state.Id;
         }
-        ShowScreen(new OrderEditScreen { Order = CurrentOrder });
+        ShowScreen(new OrderEditScreen());
         return CurrentOrder;
     }
 
@@ -437,7 +437,7 @@ public sealed class Host : IDisposable
                 return false;
             }
         }
-        ShowScreen(new OrderPayScreen { Order = CurrentOrder });
+        ShowScreen(new OrderPayScreen());
         Print(Describe(order.Id));
         return true;
     }
@@ -555,7 +555,6 @@ public sealed class Host : IDisposable
         if (button.caption == null)
             throw new InvalidOperationException($"No button \"{caption}\"");
         if (button.place == ButtonPlace.OrderEditScreen) RequireScreen<IOrderEditScreen>("order edit");
-        if (button.place == ButtonPlace.PaymentScreen) RequireScreen<IOrderPayScreen>("payment");
         try { button.action(button.place == ButtonPlace.PluginsMenu ? null : CurrentOrder); }
         catch (Exception e) { Error("button " + button.caption, e); }
     }

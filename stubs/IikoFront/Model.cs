@@ -168,7 +168,6 @@ public abstract class LineView
     public Guid Id { get; set; }
     public IProduct Product { get; set; }
     public decimal Amount { get; set; }
-    public decimal Price { get; set; }
     public decimal Cost { get; set; }
     public decimal ResultSum { get; set; }
 }
@@ -234,7 +233,7 @@ public class OrderView : IOrder
         }).ToList();
         LineView Line(LineView v, ItemState i)
         {
-            v.Id = i.Id; v.Product = i.Product; v.Amount = i.Amount; v.Price = i.Product.Price; v.Cost = cost[i.Id]; v.ResultSum = left[i.Id];
+            v.Id = i.Id; v.Product = i.Product; v.Amount = i.Amount; v.Cost = cost[i.Id]; v.ResultSum = left[i.Id];
             return v;
         }
         view.Id = s.Id; view.Number = s.Number; view.Revision = s.Revision; view.Status = s.Status;
@@ -257,12 +256,6 @@ public class DeliveryOrderView : OrderView, IDeliveryOrder
 // Screen classes are named as their interfaces without the leading "I": the plug-in keys screens by type name.
 public class OrdersScreen : IScreen { }
 
-public class OrderEditScreen : IOrderEditScreen
-{
-    public IOrder Order { get; set; }
-}
+public class OrderEditScreen : IOrderEditScreen { }
 
-public class OrderPayScreen : IOrderPayScreen
-{
-    public IOrder Order { get; set; }
-}
+public class OrderPayScreen : IOrderPayScreen { }

@@ -108,9 +108,6 @@ public sealed class IntegrationService : IPluginIntegrationService
 
     public IDisposable AddButtonOnOrderEditScreen(string caption, Action<(IOrder order, IOperationService os, IViewManager vm)> callback) =>
         _host.AddButton(ButtonPlace.OrderEditScreen, caption, o => callback((o, _os, _host.View)));
-
-    public IDisposable AddButtonOnPaymentScreen(string caption, Action<(IOrder order, IOperationService os, IViewManager vm)> callback) =>
-        _host.AddButton(ButtonPlace.PaymentScreen, caption, o => callback((o, _os, _host.View)));
 }
 
 public sealed class ViewManager : IViewManager
@@ -402,14 +399,12 @@ public sealed class OperationService : IOperationService
             if (value == null || string.IsNullOrEmpty(searchValue)) return false;
             var a = digits ? Host.Digits(value) : value.ToLowerInvariant();
             var b = digits ? Host.Digits(searchValue) : searchValue.ToLowerInvariant();
-            return b.Length > 0 && (searchType == SearchType.Exact ? a == b : a.Contains(b));
+            return b.Length > 0 && a == b;
         }
         lock (_host.Sync)
             return _host.Clients.Values.Where(c =>
-                    fields.HasFlag(ClientFields.Name) && Match(c.Name)
-                    || fields.HasFlag(ClientFields.CardNumber) && Match(c.CardNumber)
-                    || fields.HasFlag(ClientFields.Phone) && c.PhoneList.Any(p => Match(p.Value, true))
-                    || fields.HasFlag(ClientFields.Email) && c.EmailList.Any(p => Match(p.Value)))
+                    fields.HasFlag(ClientFields.CardNumber) && Match(c.CardNumber)
+                    || fields.HasFlag(ClientFields.Phone) && c.PhoneList.Any(p => Match(p.Value, true)))
                 .Select(c => (IClient)c.Copy()).ToList();
     }
 

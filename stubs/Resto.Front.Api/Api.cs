@@ -39,7 +39,6 @@ namespace Resto.Front.Api
         string GetConfigsDirectoryPath();
         IDisposable AddButtonToPluginsMenu(string caption, Action<(IViewManager vm, IReceiptPrinter printer)> callback);
         IDisposable AddButtonOnOrderEditScreen(string caption, Action<(IOrder order, IOperationService os, IViewManager vm)> callback);
-        IDisposable AddButtonOnPaymentScreen(string caption, Action<(IOrder order, IOperationService os, IViewManager vm)> callback);
     }
 
     public interface IPaymentProcessor

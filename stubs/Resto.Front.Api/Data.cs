@@ -14,7 +14,6 @@ namespace Resto.Front.Api.Data.Orders.Interface
     {
         IProduct Product { get; }
         decimal Amount { get; }
-        decimal Price { get; }
         decimal ResultSum { get; }
     }
 }
@@ -93,7 +92,6 @@ namespace Resto.Front.Api.Data.Menu
         Guid Id { get; }
         string Name { get; }
         string Number { get; }
-        decimal Price { get; }
         IProductGroup Parent { get; }
     }
 }
@@ -168,10 +166,10 @@ namespace Resto.Front.Api.Data.Brd
 
 namespace Resto.Front.Api.Data.Search
 {
-    public enum SearchType { Exact, Contains }
+    public enum SearchType { Exact }
 
     [Flags]
-    public enum ClientFields { Name = 1, Phone = 2, CardNumber = 4, Email = 8 }
+    public enum ClientFields { Phone = 2, CardNumber = 4 }
 }
 
 namespace Resto.Front.Api.Data.Security
@@ -210,10 +208,7 @@ namespace Resto.Front.Api.Data.Screens
 {
     public interface IScreen { }
 
-    public interface IScreenWithOrder : IScreen
-    {
-        Orders.IOrder Order { get; }
-    }
+    public interface IScreenWithOrder : IScreen { }
 
     public interface IOrderEditScreen : IScreenWithOrder { }
 
@@ -232,5 +227,5 @@ namespace Resto.Front.Api.Data.Common
 
 namespace Resto.Front.Api.Data.View
 {
-    public enum ButtonPlace { PluginsMenu, OrderEditScreen, PaymentScreen }
+    public enum ButtonPlace { PluginsMenu, OrderEditScreen }
 }
