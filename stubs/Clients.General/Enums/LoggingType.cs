@@ -4,7 +4,6 @@ namespace Clients.General.Enums
     public enum LoggingType
     {
         BaseInformation,
-        None,
-        Full
+        None
     }
 }

@@ -72,8 +72,6 @@ namespace Clients.General.Extensions
 
             if (settings.LoggingFormat == LoggingType.BaseInformation)
                 logger.Information("Request {Method} {Resource}", request.Method, request.Resource);
-            else if (settings.LoggingFormat == LoggingType.Full)
-                logger.Information("Request {Method} {Resource} with {Parameters}", request.Method, request.Resource, DescribeParameters(request));
 
             var stopwatch = Stopwatch.StartNew();
             var response = execute();
@@ -89,9 +87,6 @@ namespace Clients.General.Extensions
             else if (settings.LoggingFormat == LoggingType.BaseInformation)
                 logger.Information("Response {Method} {Resource}: {StatusCode} in {Elapsed} ms",
                     request.Method, request.Resource, (int)response.StatusCode, stopwatch.ElapsedMilliseconds);
-            else if (settings.LoggingFormat == LoggingType.Full)
-                logger.Information("Response {Method} {Uri}: {StatusCode} in {Elapsed} ms, content {Content}",
-                    request.Method, response.ResponseUri, (int)response.StatusCode, stopwatch.ElapsedMilliseconds, response.Content);
 
             return response;
         }
