@@ -79,29 +79,20 @@ namespace Plugin.App.Services.SailPlay
         /// </summary>
         private Dictionary<int, Product> GetProducts(IEnumerable<IOrder> orders)
         {
-            var settings = BasketService.GetSendingSettings();
-            var products = new Dictionary<int, Product>();
+            // Скидка SailPlay по id элемента заказа: элемент есть только в одном из заказов
+            var discount = new Dictionary<Guid, decimal>();
 
             foreach (var order in orders)
             {
-                var discount = DiscountService.GetAppliedSailPlayDiscount(order)?.DiscountSumByOrderItemId;
-
-                foreach (var position in order.Items.GetCart(settings, discount))
+                foreach (var item in DiscountService.GetAppliedSailPlayDiscount(order)?.DiscountSumByOrderItemId
+                             ?? new Dictionary<Guid, decimal>())
                 {
-                    if (products.TryGetValue(position.Key, out var product))
-                    {
-                        product.Price += position.Value.Price;
-                        product.Quantity += position.Value.Quantity;
-                        product.Discount += position.Value.Discount;
-                    }
-                    else
-                    {
-                        products.Add(position.Key, position.Value);
-                    }
+                    discount[item.Key] = item.Value;
                 }
             }
 
-            return products;
+            return orders.SelectMany(order => order.Items ?? new List<IOrderRootItem>())
+                .GetCart(BasketService.GetSendingSettings(), discount);
         }
 
         private static Guid GetGuestId(IOrder order)
