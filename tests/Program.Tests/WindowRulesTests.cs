@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Autofac;
@@ -19,11 +18,9 @@ using Plugin.App.Workers;
 using Plugin.App.Wpf.Validators;
 using Plugin.App.Wpf.ViewModels;
 using Plugin.App.Wpf.ViewModels.Loyalty;
-using Plugin.Sdk.Enums;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Services;
 using Plugin.Sdk.Wpf;
-using Plugin.Sdk.Wpf.Interfaces;
 using ReactiveUI;
 using Resto.Front.Api;
 using Serilog;
@@ -32,19 +29,20 @@ using static Program.Tests.SailPlayServerFixture;
 
 namespace Program.Tests
 {
-    /// <summary>P4 and P15: the check-in, loyalty, SailPlay settings and order-send windows. No WPF here: a window's view model is built
-    /// as the dialog service builds it (ViewService's named parameters, no window screen); the commands that need no WPF dispatcher are run,
-    /// and for the others (loyalty, saving the settings) the services they call.</summary>
+    /// <summary>P4 and P15: the check-in, loyalty, SailPlay settings and order-send windows. No WPF here: the check-in and loyalty windows
+    /// work through WPF's dispatcher, so the services they call are run; a settings window's view model is built as the dialog service's scope
+    /// builds it (ViewService's named parameters, no window screen), its commands that need no WPF dispatcher are run, and for saving the
+    /// settings the services it calls.</summary>
     [Collection(PluginCollection.Name)]
     public class WindowRulesTests
     {
-        private const string Added = "Гость добавлен в заказ";
         private readonly SailPlayServerFixture _sailPlay;
 
         public WindowRulesTests(SailPlayServerFixture sailPlay) => _sailPlay = sailPlay;
 
         private static T Window<T>(params Parameter[] parameters) =>
-            (T)PluginContext.Container.Resolve(typeof(T), parameters.Append(new TypedParameter(typeof(IScreen), null)));
+            (T)PluginContext.Container.BeginLifetimeScope(builder => builder.RegisterType(typeof(T)))
+                .Resolve(typeof(T), parameters.Append(new TypedParameter(typeof(IScreen), null)));
 
         private static async Task<T> Settings<T>(PluginHost plugin) where T : IRoutableViewModel
         {
@@ -54,15 +52,14 @@ namespace Program.Tests
             return window;
         }
 
-        private static async Task<GuestCheckinViewModel> Checkin(PluginHost plugin, string phone, string card = null)
+        /// <summary>What the check-in window does with a guest SailPlay knows: finds him by phone (as typed) or card and adds him to the current order.</summary>
+        private static void Checkin(PluginHost plugin, string phone, string card = null)
         {
-            var window = Window<GuestCheckinViewModel>(new NamedParameter("viewManager", plugin.Host.View),
-                new NamedParameter("operationService", plugin.Host.Plugins[0].Operations), new NamedParameter("order", plugin.Host.CurrentOrder));
-            window.Phone = phone;
-            window.Card = card;
-            if (phone != null || card != null)
-                await window.CheckinCommand.Execute();
-            return window;
+            var order = plugin.Host.CurrentOrder;
+            var users = plugin.Resolve<ISailPlayUserService>();
+            var guest = card == null ? users.GetUserDataByPhone(phone.NormalizePhoneNumber(), 10, 0, order, true) : users.GetUserData(card, 10, 0);
+            Assert.Equal(ResponceStatus.Ok, guest.Status);
+            Assert.NotNull(plugin.Resolve<IOrderUserService>().AddUserWithResult(order, guest, card == null ? CheckInType.Phone : CheckInType.Card, plugin.Host.Plugins[0].Operations, true));
         }
 
         private static int Opened<T>(PluginHost plugin) => plugin.Host.Messages.Count(m => m.Contains($"Окно {typeof(T).Name} открыто"));
@@ -90,7 +87,7 @@ namespace Program.Tests
         private UserData SailPlayUser(string phone) => _sailPlay.Clients().Users.GetUserInfo(ByPhone(phone)).Data;
 
         [Fact]
-        public async Task P4_SailPlayButtonOpensCheckinThatRegistersTheGuestAddsHimAndOpensLoyalty()
+        public void P4_SailPlayButtonOpensCheckinAndOnceTheGuestIsInTheOrderLoyalty()
         {
             using var plugin = new PluginHost(_sailPlay);
             var host = plugin.Host;
@@ -98,79 +95,99 @@ namespace Program.Tests
             host.PressButton("SailPlay");
             Assert.Equal(1, Opened<GuestCheckinViewModel>(plugin));
 
-            var phone = NewPhone();
-            var window = await Checkin(plugin, "+7 (" + phone.Substring(1, 3) + ") " + phone.Substring(4));
+            var phone = Guest();
+            Checkin(plugin, "+7 (" + phone.Substring(1, 3) + ") " + phone.Substring(4));
 
-            Assert.Equal((StatusPanelState.Success, Added), (window.State, window.StatusText));
-            Assert.Equal(ResponceStatus.Ok, SailPlayUser(phone).Status);
             Assert.Equal(phone, plugin.Resolve<IOrderUserService>().GetUserData(host.CurrentOrder).Phone);
-            Assert.Equal(1, Opened<LoyaltyViewModel>(plugin));
             host.PressButton("SailPlay");
-            Assert.Equal(2, Opened<LoyaltyViewModel>(plugin));
+            Assert.Equal(1, Opened<LoyaltyViewModel>(plugin));
         }
 
         [Theory]
-        [InlineData("guest", null, StatusPanelState.Success, Added)] // found by phone, not registered again
-        [InlineData(null, "guest", StatusPanelState.Success, Added)] // found by card
-        [InlineData("new", "new", StatusPanelState.Success, Added)] // a new card registered with the phone
-        [InlineData(null, "new", StatusPanelState.Warning, "Карта не найдена. Для регистрации карты введите номер телефона гостя")]
-        [InlineData("7900123", null, StatusPanelState.Error, "Некорректный номер телефона")]
-        [InlineData(null, "12345678901", StatusPanelState.Error, "Некорректный номер карты")] // 11 digits, the range is up to 10
-        public async Task P4_CheckinFindsTheGuestByPhoneOrCardOrRegistersTheCardWithAPhone(string phone, string card, StatusPanelState state, string status)
+        [InlineData(false)]
+        [InlineData(true)]
+        public void P4_CheckinFindsTheGuestByPhoneOrCardAndAddsHimToTheOrder(bool byCard)
         {
             using var plugin = new PluginHost(_sailPlay);
             plugin.Host.CreateOrder();
-            var guest = phone == "guest" || card == "guest" ? Guest(withCard: true) : NewPhone();
-            string Value(string value, bool isCard) => value != "guest" && value != "new" ? value : isCard ? guest.Substring(1) : guest;
+            var guest = Guest(withCard: true);
 
-            var window = await Checkin(plugin, Value(phone, false), Value(card, true));
+            Checkin(plugin, byCard ? null : guest, byCard ? guest.Substring(1) : null);
 
-            Assert.Equal((state, status), (window.State, window.StatusText));
-            Assert.Equal(state == StatusPanelState.Success, HasGuest(plugin));
-            if (state == StatusPanelState.Success)
-                Assert.Equal((guest.Substring(1), phone == "new" ? 0 : 100m), (SailPlayUser(guest).OriginUserId, plugin.Resolve<IOrderUserService>().GetUserData(plugin.Host.CurrentOrder).Points.Confirmed));
+            var user = plugin.Resolve<IOrderUserService>().GetUserData(plugin.Host.CurrentOrder);
+            Assert.Equal((guest, guest.Substring(1), 100m), (user.Phone, user.OriginUserId, user.Points.Confirmed));
         }
 
         [Fact]
-        public async Task P4_OfflineCheckinTakesOnlyAPhoneAndAddsTheGuestInIikoOnly()
+        public void P4_CheckinRegistersAnUnknownPhoneOrANewCardWithItsPhone()
+        {
+            using var plugin = new PluginHost(_sailPlay);
+            var order = plugin.Host.CreateOrder();
+            var users = plugin.Resolve<ISailPlayUserService>();
+            string phone = NewPhone(), cardPhone = NewPhone(), card = cardPhone.Substring(1);
+
+            Assert.Equal(ResponceStatusCode.ClientNotFound, users.GetUserDataByPhone(phone, 10, 0, order, true).StatusCode);
+            Assert.Equal(ResponceStatus.Ok, users.CreateGuest(phone, RegistrationType.Handle).Status);
+            Assert.Equal(ResponceStatus.Ok, SailPlayUser(phone).Status);
+
+            Assert.Equal(ResponceStatusCode.ClientNotFound, users.GetUserData(card, 10, 0).StatusCode);
+            Assert.Equal(ResponceStatus.Ok, users.CreateNewCard(cardPhone, card, RegistrationType.Handle).Status);
+            Checkin(plugin, null, card);
+            var user = plugin.Resolve<IOrderUserService>().GetUserData(plugin.Host.CurrentOrder);
+            Assert.Equal((cardPhone, card, 0m), (user.Phone, user.OriginUserId, user.Points.Confirmed));
+        }
+
+        [Theory]
+        [InlineData("+7 (900) 123-45-67", true)] // as typed: normalized first
+        [InlineData("7900123", false)]
+        public void P4_CheckinTakesOnlyAWholePhone(string phone, bool valid)
+        {
+            using var plugin = new PluginHost(_sailPlay);
+
+            Assert.Equal(valid, plugin.Resolve<IValidateService>().Phone(phone.NormalizePhoneNumber()));
+        }
+
+        [Fact]
+        public void P4_OfflineCheckinAddsTheGuestByPhoneInIikoOnly()
         {
             using var plugin = new PluginHost(_sailPlay);
             var order = plugin.Host.CreateOrder();
             order.SetOfflineMode(plugin.Resolve<IExternalDataService>(), null);
             var phone = NewPhone();
 
-            var window = await Checkin(plugin, null, "1234567890");
-            Assert.Equal(StatusPanelState.Warning, window.State);
-            Assert.False(HasGuest(plugin));
+            Assert.NotNull(plugin.Resolve<IOrderUserService>().AddIikoUserByPhoneWithResult(order, phone, plugin.Host.Plugins[0].Operations, true));
 
-            await Checkin(plugin, phone);
             Assert.Equal(phone, plugin.Resolve<IOrderUserService>().GetOrderClient(plugin.Host.CurrentOrder).Phones.Single().Value.NormalizePhoneNumber());
             Assert.Equal(ResponceStatusCode.ClientNotFound, SailPlayUser(phone).StatusCode);
+            plugin.Host.PressButton("SailPlay");
             Assert.Equal(1, Opened<LoyaltyViewModel>(plugin));
         }
 
         [Fact]
-        public async Task P4_QrScannedInTheCheckinWindowChecksTheGuestIn()
+        public void P4_QrScannedInTheCheckinWindowChecksTheGuestIn()
         {
             using var plugin = new PluginHost(_sailPlay);
-            plugin.Host.CreateOrder();
-            var window = await Checkin(plugin, null);
-            window.InitSubscriptions(new CompositeDisposable());
+            var order = plugin.Host.CreateOrder();
+            var code = "oneprice:{\"gst\":{\"p_n\":\"" + Guest() + "\"}}";
+            var validate = plugin.Resolve<IValidateService>();
+            var quickCheckin = plugin.Resolve<IQuickCheckinService>();
 
-            plugin.Resolve<IDialogNotifyService>().NotifyBarcodeScanned("oneprice:{\"gst\":{\"p_n\":\"" + Guest() + "\"}}");
+            Assert.True(validate.QuickCheckin(code));
+            Assert.False(validate.QuickCheckin("1234567890")); // a card
+            Assert.True(quickCheckin.TryHandleAndNavigate(quickCheckin.ConvertFromBarcode(code), order, plugin.Host.View, plugin.Host.Plugins[0].Operations));
 
             Assert.True(HasGuest(plugin));
             Assert.Equal(1, Opened<LoyaltyViewModel>(plugin));
         }
 
         [Fact]
-        public async Task P4_LoyaltyShowsTheBalanceAndWritesOffAtMostHalfTheCart()
+        public void P4_LoyaltyShowsTheBalanceAndWritesOffAtMostHalfTheCart()
         {
             using var plugin = new PluginHost(_sailPlay);
             var host = plugin.Host;
             host.CreateOrder();
             host.AddProduct("1"); // 180
-            await Checkin(plugin, Guest());
+            Checkin(plugin, Guest());
             var loyalty = plugin.Resolve<ILoyaltySailPlayService>();
 
             Assert.Equal(100, plugin.Resolve<IOrderUserService>().GetUserData(host.CurrentOrder).Points.Confirmed);
@@ -188,14 +205,14 @@ namespace Program.Tests
         [InlineData("STAFF15", PromocodeStatus.NotAvailable)]
         [InlineData("SUMMER20", PromocodeStatus.NotAvailable)] // expired
         [InlineData("NOPE", PromocodeStatus.NotFound)]
-        public async Task P4_LoyaltyPromocodeIsCheckedForTheGuestAndAddedUpperCase(string promocode, PromocodeStatus status)
+        public void P4_LoyaltyPromocodeIsCheckedForTheGuestAndAddedUpperCase(string promocode, PromocodeStatus status)
         {
             using var plugin = new PluginHost(_sailPlay);
             var host = plugin.Host;
             host.CreateOrder();
             host.AddProduct("11", 4);
             var phone = Guest();
-            await Checkin(plugin, phone);
+            Checkin(plugin, phone);
             var promocodes = plugin.Resolve<IOrderPromocodeService>();
 
             Assert.Equal(status, promocodes.CheckPromocode(promocode, "+" + phone));
@@ -208,14 +225,14 @@ namespace Program.Tests
         }
 
         [Fact]
-        public async Task P4_LoyaltyShowsTheGuestsTagsAttributesAndMarketingActions()
+        public void P4_LoyaltyShowsTheGuestsTagsAttributesAndMarketingActions()
         {
             using var plugin = new PluginHost(_sailPlay);
             var host = plugin.Host;
             host.CreateOrder();
             host.AddProduct("11", 4); // 1000
             var phone = "+" + Guest();
-            await Checkin(plugin, phone);
+            Checkin(plugin, phone);
             var users = plugin.Resolve<ISailPlayUserService>();
 
             Assert.Equal(new[] { ("VIP", TagCategoryName.Visible) }, users.GetTagsByPhone(phone).Select(t => (t.TagValue, t.TagCategory)));

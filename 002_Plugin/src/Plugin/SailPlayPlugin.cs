@@ -20,8 +20,6 @@ using Plugin.App.Services.IikoFront;
 using Plugin.App.Services.IikoWaiter;
 using Plugin.App.Services.SailPlay;
 using Plugin.App.Workers;
-using Plugin.App.Wpf.ViewModels;
-using Plugin.App.Wpf.ViewModels.Loyalty;
 using Plugin.Sdk.Helpers;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Services;
@@ -74,7 +72,6 @@ public sealed class SailPlayPlugin : IFrontPlugin
         builder.RegisterType<PurchaseClient>().As<IPurchaseClient>().SingleInstance();
         builder.RegisterType<PromocodeClient>().As<IPromocodeClient>().SingleInstance();
         builder.RegisterType<BasketClient>().As<IBasketClient>().SingleInstance();
-        builder.RegisterType<SenderClient>().As<ISenderClient>().SingleInstance();
 
         builder.RegisterType<ExternalDataService>().As<IExternalDataService>().SingleInstance();
         builder.RegisterType<AssortmentService>().As<IAssortmentService>().SingleInstance();
@@ -108,13 +105,6 @@ public sealed class SailPlayPlugin : IFrontPlugin
         {
             builder.RegisterType(type).AsSelf().SingleInstance();
         }
-
-        builder.RegisterType<GuestCheckinViewModel>();
-        builder.RegisterType<LoyaltyViewModel>();
-        builder.RegisterType<TagsViewModel>();
-        builder.RegisterType<MarketingActionsViewModel>();
-        builder.RegisterType<SailPlayConfiguratorViewModel>();
-        builder.RegisterType<OrderSendParametersViewModel>();
 
         _container = builder.Build();
         PluginContext.Container = _container;

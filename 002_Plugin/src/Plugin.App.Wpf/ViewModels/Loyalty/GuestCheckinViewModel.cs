@@ -2,7 +2,6 @@ using System;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
@@ -47,8 +46,6 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
         private readonly IOrder _order;
         private SailPlayPluginConfig _config;
         private int _busy;
-        private static readonly bool WpfAvailable = Type.GetType(
-            "System.Windows.Window, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") != null;
 
         [Reactive] public string Phone { get; set; }
         [Reactive] public string Card { get; set; }
@@ -57,9 +54,9 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
         [Reactive] public string StatusText { get; set; }
         [Reactive] public StatusPanelState State { get; set; }
 
-        public Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View?.Dispatcher;
+        private Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View.Dispatcher;
         public IScreen HostScreen { get; }
-        public IViewManager ViewManager { get; }
+        private IViewManager ViewManager { get; }
         public ReactiveCommand<Unit, Unit> CheckinCommand { get; }
         public ReactiveCommand<Unit, Unit> CloseCommand { get; }
         public string UrlPathSegment => "GuestCheckinView";
@@ -127,7 +124,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 
         private void OnScan(string value)
         {
-            if (HostScreen != null && !ReferenceEquals(HostScreen.Router.GetCurrentViewModel(), this))
+            if (!ReferenceEquals(HostScreen.Router.GetCurrentViewModel(), this))
             {
                 return;
             }
@@ -148,13 +145,13 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 
                 if (checkinData != null)
                 {
-                    OnUi(() => _quickCheckinService.TryHandleAndNavigate(checkinData, _order, ViewManager,
+                    Dispatcher.Invoke(() => _quickCheckinService.TryHandleAndNavigate(checkinData, _order, ViewManager,
                         _operationService, HostScreen));
                     return;
                 }
 
                 _logger.Information("В окне чекина отсканирована карта {Card}", value);
-                OnUi(() => Card = value);
+                Dispatcher.Invoke(() => Card = value);
                 Task.Run(() => Checkin(CheckInType.Card, false));
             }
             catch (Exception e)
@@ -166,7 +163,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
         /// <summary>
         /// Ищет гостя в SailPlay (регистрирует при отсутствии), добавляет его в заказ и открывает окно лояльности.
         /// </summary>
-        public void Checkin()
+        private void Checkin()
         {
             Checkin(string.IsNullOrWhiteSpace(Card) ? CheckInType.Phone : CheckInType.Card, true);
         }
@@ -179,7 +176,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                 return;
             }
 
-            OnUi(() => IsBusy = true);
+            Dispatcher.Invoke(() => IsBusy = true);
             try
             {
                 var phone = Phone.NormalizePhoneNumber();
@@ -216,7 +213,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                     var goOffline = false;
                     if (_order.IsOffline(_externalDataService))
                     {
-                        OnUi(() => goOffline = _viewService.ShowOfflineRetryDialog());
+                        Dispatcher.Invoke(() => goOffline = _viewService.ShowOfflineRetryDialog());
                     }
 
                     if (goOffline)
@@ -269,7 +266,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
             }
             finally
             {
-                OnUi(() => IsBusy = false);
+                Dispatcher.Invoke(() => IsBusy = false);
                 Interlocked.Exchange(ref _busy, 0);
             }
         }
@@ -295,23 +292,20 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
         private void OpenLoyalty(bool offlineMode)
         {
             var order = _operationService.GetOrderById(_order.Id);
-            OnUi(() => _viewService.ShowOrNavigateToLoyalty(HostScreen, order, ViewManager, _operationService,
+            Dispatcher.Invoke(() => _viewService.ShowOrNavigateToLoyalty(HostScreen, order, ViewManager, _operationService,
                 default, offlineMode));
         }
 
-        public IObservable<Unit> CheckinObservable()
+        private IObservable<Unit> CheckinObservable()
         {
             return Observable.StartAsync(() => Task.Factory.StartNew(Checkin), RxApp.MainThreadScheduler);
         }
 
-        public void Close()
+        private void Close()
         {
             try
             {
-                if (HasWindow)
-                {
-                    InvokeOnView(() => (HostScreen as AppRouterScreen)?.View?.Close());
-                }
+                Dispatcher.Invoke(() => (HostScreen as AppRouterScreen)?.View.Close());
             }
             catch (Exception ex)
             {
@@ -319,49 +313,18 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
             }
         }
 
-        public IObservable<Unit> CloseObservable()
+        private IObservable<Unit> CloseObservable()
         {
             return Observable.StartAsync(() => Task.Factory.StartNew(Close), RxApp.MainThreadScheduler);
         }
 
         private void PushStatus(StatusPanelState state, string text)
         {
-            OnUi(() =>
+            Dispatcher.Invoke(() =>
             {
                 State = state;
                 StatusText = text;
             });
-        }
-
-        private void OnUi(Action action)
-        {
-            if (HasWindow)
-            {
-                InvokeOnView(action);
-            }
-            else
-            {
-                action();
-            }
-        }
-
-        /// <summary>
-        /// Окно WPF есть только у <see cref="AppRouterScreen"/> и только там, где WPF доступен (не в консольных запусках под Mono)
-        /// </summary>
-        private bool HasWindow => WpfAvailable && HostScreen is AppRouterScreen;
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private void InvokeOnView(Action action)
-        {
-            var dispatcher = Dispatcher;
-            if (dispatcher == null)
-            {
-                action();
-            }
-            else
-            {
-                dispatcher.Invoke(action);
-            }
         }
     }
 }
