@@ -127,19 +127,12 @@ namespace Program.Tests
             using var plugin = WaiterPlugin(first);
             Assert.True(Listens(first));
 
-            var log = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(log);
-            try
+            var log = PluginHost.ConsoleLog(() =>
             {
                 Save(plugin, c => c.IikoWaiterServerConfig.Port = second);
                 Assert.Equal((false, true), (Listens(first), Listens(second)));
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            Assert.DoesNotContain("Ошибка сервера IikoWaiter", log.ToString()); // the stopped server's thread ends quietly
+            });
+            Assert.DoesNotContain("Ошибка сервера IikoWaiter", log); // the stopped server's thread ends quietly
             Assert.Equal($"http://127.0.0.1:{second}", (string)ExternalLoyalty(plugin)["Url"]);
 
             Save(plugin, c => c.IikoWaiterServerConfig.Enabled = false);
@@ -153,23 +146,13 @@ namespace Program.Tests
         public void P14_DiagnosticsReportEveryCheckToTerminalMonitoring()
         {
             using var plugin = new PluginHost(_sailPlay);
-            var log = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(TextWriter.Synchronized(log)); // the monitoring stand-in logs what it accepts
-            List<TerminalMonitoring.Sdk.Models.DiagnosticItem> items;
-            try
-            {
-                items = plugin.Resolve<IDiagnosticService>().GetDiagnosticItems().ToList();
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+            List<TerminalMonitoring.Sdk.Models.DiagnosticItem> items = null;
+            var log = PluginHost.ConsoleLog(() => items = plugin.Resolve<IDiagnosticService>().GetDiagnosticItems().ToList()); // the monitoring stand-in logs what it accepts
 
             Assert.Equal(new[] { "config_validation", "discount_payment_type", "host_access", "plugin_user", "point_payment_type" }, items.Select(i => i.DiagnosticKey).OrderBy(k => k));
             var terminal = plugin.Resolve<ITerminalServiceConfiguration>().DeviceGuid;
             Assert.All(items, i => Assert.Equal((true, terminal, "iiko-braleria-sailplay-cyrelia-v8"), (i.Success, i.TerminalId, i.ComponentKey)));
-            Assert.All(items, i => Assert.Contains($"Диагностика {i.ComponentKey} {i.DiagnosticKey}: успешно", log.ToString()));
+            Assert.All(items, i => Assert.Contains($"Диагностика {i.ComponentKey} {i.DiagnosticKey}: успешно", log));
         }
 
         [Theory]

@@ -31,6 +31,23 @@ namespace Program.Tests
 
         public T Resolve<T>() => PluginContext.Container.Resolve<T>();
 
+        /// <summary>What the plug-in's log (Serilog's console sink) printed while <paramref name="action"/> ran.</summary>
+        public static string ConsoleLog(Action action)
+        {
+            var log = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(log));
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return log.ToString();
+        }
+
         public void Dispose()
         {
             Host.Dispose();

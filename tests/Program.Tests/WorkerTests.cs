@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using Clients.SailPlay.Params;
@@ -137,17 +136,7 @@ namespace Program.Tests
             foreach (var category in new[] { "Visible", "Manual" })
                 cache.Add("SailPlayUserService GetCategoryTags " + category, new List<TagModel> { new TagModel { TagValue = "stale" } });
 
-            var log = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(log);
-            try
-            {
-                worker.Elapsed();
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+            var log = PluginHost.ConsoleLog(worker.Elapsed);
 
             var userService = plugin.Resolve<ISailPlayUserService>();
             foreach (var category in _sailPlay.Seed["tag_categories"])
@@ -155,7 +144,7 @@ namespace Program.Tests
                 var name = (string)category["name"];
                 var tags = category["tags"].Select(t => (string)t).ToArray();
                 Assert.Equal(tags, userService.GetCategoryTags((TagCategoryName)Enum.Parse(typeof(TagCategoryName), name)).Select(t => t.TagValue));
-                Assert.Contains($"Updated list of category {name} tags: [{string.Join(", ", tags.Select(t => "\"" + t + "\""))}]", log.ToString());
+                Assert.Contains($"Updated list of category {name} tags: [{string.Join(", ", tags.Select(t => "\"" + t + "\""))}]", log);
             }
         }
 
