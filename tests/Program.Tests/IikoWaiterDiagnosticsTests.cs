@@ -170,10 +170,9 @@ namespace Program.Tests
                 sailPlay.Dispose(); // down from the start: a login of the running plug-in stays cached
             }
 
-            using var plugin = new PluginHost(sailPlay);
+            using var plugin = new PluginHost(sailPlay, fault == "wrong pin" ? "{\"FirstSailPlayAccount\": {\"PinCode\": \"0000\"}}" : "{}"); // from the start: no start-up login with the right pin
             switch (fault)
             {
-                case "wrong pin": Save(plugin, c => c.FirstSailPlayAccount.PinCode = "0000"); break;
                 case "pin edited in the file":
                     var configs = plugin.Resolve<RemoteConfigurationService<SailPlayPluginConfig>>();
                     var config = configs.Load();

@@ -18,11 +18,13 @@ namespace Program.Tests
 
         public StringWriter Output { get; } = new StringWriter();
 
-        /// <param name="config">the plug-in's settings beside the SailPlay account, e.g. <c>{"PluginDisabled": true}</c></param>
+        /// <param name="config">the plug-in's settings beside the SailPlay account, e.g. <c>{"PluginDisabled": true}</c>; its <c>FirstSailPlayAccount</c> changes the account's fields</param>
         public PluginHost(SailPlayServerFixture sailPlay, string config = "{}")
         {
             var settings = JObject.Parse(config);
-            settings["FirstSailPlayAccount"] = JObject.FromObject(sailPlay.Config());
+            var account = JObject.FromObject(sailPlay.Config());
+            account.Merge(settings["FirstSailPlayAccount"]);
+            settings["FirstSailPlayAccount"] = account;
             var configDirectory = Directory.CreateDirectory(Path.Combine(_dataDirectory, "PluginConfigs", "Plugin")).FullName;
             File.WriteAllText(Path.Combine(configDirectory, "SailPlayPluginConfig.json"), settings.ToString());
             Host = new Host(_dataDirectory, TextWriter.Synchronized(Output));
@@ -35,8 +37,9 @@ namespace Program.Tests
         public static string ConsoleLog(Action action)
         {
             var log = new StringWriter();
+            var writer = TextWriter.Synchronized(log); // locks on itself for every write
             var console = Console.Out;
-            Console.SetOut(TextWriter.Synchronized(log));
+            Console.SetOut(writer);
             try
             {
                 action();
@@ -45,7 +48,8 @@ namespace Program.Tests
             {
                 Console.SetOut(console);
             }
-            return log.ToString();
+            lock (writer) // a write that took the writer before SetOut may still be running
+                return log.ToString();
         }
 
         public void Dispose()
