@@ -22,6 +22,10 @@ namespace Program.Tests
     {
         private static int _lastPhone;
 
+        // Mono's thread pool starts with a thread a core and adds more slowly: the stand-in's handlers, the plug-in's workers and the
+        // clients' blocking calls then waited on each other for seconds, past the requests' timeouts.
+        static SailPlayServerFixture() => ThreadPool.SetMinThreads(64, 64);
+
         public SailPlayServer Server { get; } = new SailPlayServer();
 
         public JObject Seed { get; } = JObject.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(SailPlayServer).Assembly.Location), "seed.json")));
