@@ -48,7 +48,7 @@ namespace Program.Tests
         {
             var window = Window<T>(new NamedParameter("viewManager", plugin.Host.View));
             if (window is SailPlayConfiguratorViewModel settings)
-                await settings.WhenAnyValue(x => x.RangeCountCharCardNumber).FirstAsync(range => range != null); // the load the window starts sets it after all the tests read
+                await settings.WhenAnyValue(x => x.RangeCountCharCardNumber).FirstAsync(range => range != null); // set by the load the window starts, after every value the tests read
             if (window is OrderSendParametersViewModel send)
                 await send.WhenAnyValue(x => x.SourceForSendingList).FirstAsync(list => list != null); // the load's last value
             return window;
