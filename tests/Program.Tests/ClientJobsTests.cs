@@ -7,6 +7,7 @@ using Clients.SailPlay.Exceptions;
 using Clients.SailPlay.Models;
 using Clients.SailPlay.Params;
 using Clients.SailPlay.ResponceContent;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using Xunit;
@@ -216,6 +217,7 @@ namespace Program.Tests
             Assert.Equal((ResponceStatus.Ok, alias, "str"), (created.Status, created.Alias, created.ValueType));
             Assert.Equal(ResponceStatus.Error, purchases.CreatePurchaseAttribute(alias).Data.Status);
             Assert.Contains(purchases.GetPurchaseAttribute().Data.Attributes, a => a.Alias == alias && a.Id == created.Id);
+            Assert.Contains("\"close_date_time\"", JsonConvert.SerializeObject(new PurchaseAttributes { CloseDateTime = DateTime.Now })); // required with a completed purchase
         }
 
         [Fact]

@@ -54,6 +54,9 @@ namespace Program.Tests
             Assert.Equal(SailPlayFailureReason.Timeout, reason);
             Assert.True(SailPlayAvailabilityClassifier.TryClassifyFailure((RestResponse)null, out reason));
             Assert.Equal(SailPlayFailureReason.Configuration, reason);
+            RestResponse<UserData> typed = null; // a client that gave no response: a configuration failure, typed or not
+            SailPlayAvailabilityClassifier.ProcessAvailabilityState(ref typed);
+            Assert.Equal("Configuration problem. ", Assert.IsType<SailPlayNotAvailableException>(typed.ErrorException).Message);
             Assert.False(SailPlayAvailabilityClassifier.TryClassifyFailure(new RestResponse { ResponseStatus = ResponseStatus.Completed }, out _));
         }
 

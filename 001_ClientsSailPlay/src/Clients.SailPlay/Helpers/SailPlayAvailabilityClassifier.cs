@@ -63,7 +63,8 @@ public static class SailPlayAvailabilityClassifier
         reason = default;
         if (response == null)
         {
-            return false;
+            reason = SailPlayFailureReason.Configuration;
+            return true;
         }
 
         if (response.ResponseStatus == ResponseStatus.TimedOut)

@@ -28,7 +28,7 @@ namespace Clients.SailPlay.Models
         /// <summary>
         /// Дата закрытия чека (обязательный параметр если используется Status=1 (Transaction completed))
         /// </summary>
-        [JsonProperty("close_sate_time")]
+        [JsonProperty("close_date_time")]
         public DateTime? CloseDateTime { get; set; }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace Plugin.App.Services.SailPlay
         /// <summary>
         /// Дата закрытия чека
         /// </summary>
-        [JsonProperty("close_sate_time", NullValueHandling = NullValueHandling.Ignore)]
+        [JsonProperty("close_date_time", NullValueHandling = NullValueHandling.Ignore)]
         public DateTime? CloseDateTime { get; set; }
 
         /// <summary>
