@@ -242,7 +242,7 @@ namespace Plugin.App.Services.SailPlay
             // (Если сканировать баркоды вручную, ничего такого не происходит.)
             // Это очень странная ситуация, и причина её нам недоступна. Но мы можем тупо обезопасить себя, отлавливая
             // повторно отсканированное в течение 2 секунд.
-            if (arg.ScanValue == _lastBarcode && DateTime.UtcNow - _lastScan < TimeSpan.FromSeconds(2))
+            if (arg.ScanValue.UseScanRule(_configurationService.Get()) == _lastBarcode && DateTime.UtcNow - _lastScan < TimeSpan.FromSeconds(2))
             {
                 _logger.Debug("Скан {Barcode} отработал повторно после открытия окна, он будет проигнорирован.",
                     arg.ScanValue);
@@ -299,6 +299,12 @@ namespace Plugin.App.Services.SailPlay
 
             if (order.IsOffline(_externalDataService))
             {
+                // офлайн гость добавляется только по телефону
+                if (string.IsNullOrEmpty(quickCheckin.GuestInfo.PhoneNumber))
+                {
+                    return null;
+                }
+
                 return _orderUserService.AddIikoUserByPhoneWithResult(order, quickCheckin.GuestInfo.PhoneNumber,
                     operationService, false);
             }
@@ -308,7 +314,8 @@ namespace Plugin.App.Services.SailPlay
                 return _orderUserService.AddUserWithResult(order, userData, checkInType, operationService, false);
             }
 
-            if (userData != null && userData.StatusCode == Clients.SailPlay.Enums.ResponceStatusCode.ClientNotFound && _configurationService.Get().AutoRegistrationEnabled)
+            if (userData != null && userData.StatusCode == Clients.SailPlay.Enums.ResponceStatusCode.ClientNotFound && _configurationService.Get().AutoRegistrationEnabled
+                && !string.IsNullOrEmpty(quickCheckin.GuestInfo.PhoneNumber))
             {
                 userData = _sailPlayUserService.CreateGuest(quickCheckin.GuestInfo.PhoneNumber,
                     RegistrationType.Auto);

@@ -98,6 +98,8 @@ namespace Program.Tests
             var wallet = body["userWallets"].Single();
             Assert.Equal((pointsType, (decimal)points), ((Guid)wallet["id"], (decimal)wallet["balance"]));
             Assert.Equal(points, (decimal)Call(port, "GET", order + "/payment-limits").body["bonusSum"]);
+            plugin.Host.PaymentTypes.RemoveAll(t => t.SystemKey == "sp_points"); // not set up in iikoOffice: the balance is still shown
+            Assert.Equal((decimal)points, (decimal)Call(port, "GET", order + "/loyalty").body["userWallets"].Single()["balance"]);
 
             Assert.Equal(200, Call(port, "DELETE", order + "/checkin").status);
             Assert.DoesNotContain("guest: ", plugin.Host.Describe(order));
@@ -137,6 +139,7 @@ namespace Program.Tests
 
             Save(plugin, c => c.IikoWaiterServerConfig.Enabled = false);
             Assert.False(Listens(second));
+            Assert.False((bool)ExternalLoyalty(plugin)["Enabled"]);
 
             Save(plugin, c => c.IikoWaiterServerConfig.Enabled = true);
             Assert.True(Listens(second));

@@ -5,7 +5,9 @@ using System.Text;
 using Clients.SailPlay.Enums;
 using Clients.SailPlay.Params;
 using Newtonsoft.Json;
+using Plugin.App.Extensions;
 using Plugin.App.Interfaces;
+using Plugin.Sdk.Interfaces;
 using Xunit;
 using static Program.Tests.SailPlayServerFixture;
 
@@ -88,11 +90,13 @@ namespace Program.Tests
             Assert.Equal(0, Count(plugin, LoyaltyWindow));
         }
 
-        [Fact]
-        public void P2_SameCodeTwiceWithinTwoSecondsIsHandledOnce()
+        [Theory]
+        [InlineData("{}", "")]
+        [InlineData("{\"ScanRule\": {\"TrimCharStart\": \"#\"}}", "#")] // the scan rule's code is the one compared
+        public void P2_SameCodeTwiceWithinTwoSecondsIsHandledOnce(string config, string prefix)
         {
-            using var plugin = Order(new PluginHost(_sailPlay));
-            var code = Code(NewPhone());
+            using var plugin = Order(new PluginHost(_sailPlay, config));
+            var code = prefix + Code(NewPhone());
 
             Assert.True(plugin.Host.Scan(code));
             Assert.True(plugin.Host.Scan(code));
@@ -128,6 +132,10 @@ namespace Program.Tests
             Assert.Contains("data OfflineModeEnabled = True", Describe(plugin));
             Assert.Empty(plugin.Resolve<IOrderPromocodeService>().GetPromocodes(plugin.Host.CurrentOrder));
             Assert.Equal(1, Count(plugin, LoyaltyWindow));
+
+            Order(plugin).Host.CurrentOrder.SetOfflineMode(plugin.Resolve<IExternalDataService>(), null);
+            plugin.Host.Scan(Code(null, card: "12345678")); // a card: offline, iiko knows guests by phone only
+            Assert.Empty(plugin.Host.CurrentOrder.CustomerIds);
         }
 
         [Fact]

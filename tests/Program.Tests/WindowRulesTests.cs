@@ -93,14 +93,16 @@ namespace Program.Tests
         {
             using var plugin = new PluginHost(_sailPlay);
             var host = plugin.Host;
+            var phone = Guest();
+            host.CreateDeliveryOrder(phone); // iiko knows him as "Guest"
             host.CreateOrder();
             host.PressButton("SailPlay");
             Assert.Equal(1, Opened<GuestCheckinViewModel>(plugin));
 
-            var phone = Guest();
             Checkin(plugin, "+7 (" + phone.Substring(1, 3) + ") " + phone.Substring(4));
 
             Assert.Equal(phone, plugin.Resolve<IOrderUserService>().GetUserData(host.CurrentOrder).Phone);
+            Assert.Equal("Guest", plugin.Resolve<IOrderUserService>().GetOrderClient(host.CurrentOrder).Name); // SailPlay has no name for him
             host.PressButton("SailPlay");
             Assert.Equal(1, Opened<LoyaltyViewModel>(plugin));
         }

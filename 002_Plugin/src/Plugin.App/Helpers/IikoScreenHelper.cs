@@ -23,7 +23,7 @@ namespace Plugin.App.Helpers
         public static bool IsOrderOpened(IAppCache appCache)
         {
             var currentScreen = appCache.Get<string>("current-iiko-screen");
-            var formatted = new string(currentScreen.Prepend('I').ToArray());
+            var formatted = new string((currentScreen ?? string.Empty).Prepend('I').ToArray());
             return _screensWithOrder.Contains(formatted);
         }
 

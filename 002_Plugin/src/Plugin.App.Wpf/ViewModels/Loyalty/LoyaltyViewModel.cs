@@ -216,6 +216,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                 CanApplyPromocode);
             HasAppliedPromocodesObservable = this.WhenAnyValue(x => x.AppliedPromocodes,
                 ap => ap != null && ap.Any());
+            IsPointsMismatchObservable = this.WhenAnyValue(x => x.MaxPoints, maxPoints => maxPoints > decimal.Zero);
 
             LoadCommand = ReactiveCommand.CreateFromObservable(LoadObservable);
             CloseCommand = ReactiveCommand.CreateFromObservable(CloseObservable);
@@ -344,7 +345,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                     var client = _userService.GetOrderClient(_order, _operationService);
                     Dispatcher.Invoke(() =>
                     {
-                        FirstName = client.Name;
+                        FirstName = client?.Name;
                         Phone = client?.Phones?.FirstOrDefault(x => x.IsMain)?.Value;
                         Email = client?.Emails?.FirstOrDefault(x => x.IsMain)?.Value ?? EmptyEmailText;
                         BirthDay = client?.BirthDate?.ToString("dd.MM.yyyy");
@@ -536,7 +537,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                     RefreshMaxPoints();
                 }
 
-                MarketingActionsVM.UpdateActionsList(_loyaltyService.GetCalc(_order));
+                MarketingActionsVM?.UpdateActionsList(_loyaltyService.GetCalc(_order));
             }
             catch (Exception ex)
             {
@@ -572,12 +573,12 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                     _promocodeService.AddPromocode(order, EnteredPromocode);
                     Dispatcher.Invoke(() =>
                     {
-                        AppliedPromocodes = _promocodeService.GetPromocodes(_order);
+                        AppliedPromocodes = _promocodeService.GetPromocodes(order);
                         PromoCodeStatusText = "Промокод был добавлен";
                         PromocodeState = StatusPanelState.Success;
                     });
                     RefreshMaxPoints();
-                    MarketingActionsVM.UpdateActionsList(_loyaltyService.GetCalc(_order));
+                    MarketingActionsVM?.UpdateActionsList(_loyaltyService.GetCalc(_order));
                     _operationService.AddWarningMessage(PromoCodeStatusText);
                 }
                 else if (result == PromocodeStatus.NotFound)
@@ -693,6 +694,12 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                 });
                 UpdatePointsButtonText();
             }
+            else if (IsPointsApplied && ProvisionalPoints() != pointsMax)
+            {
+                // заказ изменился, а максимум нет: намерение списать пишется заново
+                _logger.Information("Обновление намерения списать в заказе {Num}:{Id}", _order.Number, _order.Id);
+                _loyaltySailPlayService.AddProvisionalPoints(pointsMax, _order);
+            }
         }
 
         /// <summary>
@@ -744,7 +751,10 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
             try
             {
                 _order = _operationService.GetOrderById(_order.Id);
-                _loyaltySailPlayService.ClearProvisionalPoints(_order);
+                if (!IsPointsApplied)
+                {
+                    _loyaltySailPlayService.ClearProvisionalPoints(_order);
+                }
                 RefreshMaxPoints();
             }
             catch (Exception e)

@@ -76,7 +76,7 @@ namespace Plugin.App.Extensions
             var dict = new Dictionary<System.Guid, decimal>();
             foreach (var order in orders)
             {
-                dict.Add(order.Id, GetPointsCount(order, parentCartData.Positions));
+                dict.Add(order.Id, GetPointsCount(order, parentCartData?.Positions));
             }
 
             return dict;
@@ -114,7 +114,7 @@ namespace Plugin.App.Extensions
 
         private static decimal CheckPointsInSailPlayCart(IReadOnlyList<PurchaseCartPosition> positions, int sailPlayId)
         {
-            return positions.FirstOrDefault(x => x.Num == sailPlayId)?.DiscountPoints ?? 0;
+            return positions?.FirstOrDefault(x => x.Num == sailPlayId)?.DiscountPoints ?? 0;
         }
 
         private static bool CheckSendDeliveryWithSourceOrder(this OrderHandlingRule orderHandlingRule, IDeliveryOrder deliveryOrder)

@@ -127,8 +127,8 @@ namespace Plugin.App.Services.IikoWaiter
                 {
                     new UserWallet
                     {
-                        Id = _orderPaymentService.GetPointPaymentType().Id,
-                        Name = _orderPaymentService.GetPointPaymentType().Name,
+                        Id = _orderPaymentService.GetPointPaymentType()?.Id ?? Guid.Empty,
+                        Name = _orderPaymentService.GetPointPaymentType()?.Name,
                         Balance = sailPlayUser?.Points?.Confirmed ?? 0
                     }
                 }

@@ -41,7 +41,7 @@ namespace Plugin.App.Services.SailPlay
         public string GetLastPromocode(IOrder order)
         {
             var promocodes = GetPromocodes(order);
-            return promocodes != null ? promocodes.LastOrDefault() : string.Empty;
+            return promocodes != null ? promocodes.LastOrDefault() ?? string.Empty : string.Empty;
         }
 
         public void AddPromocode(IOrder order, string promocode)
@@ -88,7 +88,7 @@ namespace Plugin.App.Services.SailPlay
             var promocodeResponce = _promocodeClient.SearchPromocode(promocode, new KeyValuePair<UserIdParam, object>(UserIdParam.UserPhone, phone));
             if (promocodeResponce != null && promocodeResponce.StatusCode != 0)
             {
-                return promocodeResponce.Data.Promocodes.FirstOrDefault(x => string.Equals(x.Number.ToUpper().Trim(), promocode.ToUpper().Trim()));
+                return promocodeResponce.Data?.Promocodes?.FirstOrDefault(x => string.Equals(x.Number.ToUpper().Trim(), promocode.ToUpper().Trim()));
             }
             return null;
         }

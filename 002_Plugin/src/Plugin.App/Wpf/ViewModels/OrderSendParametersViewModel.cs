@@ -119,6 +119,7 @@ namespace Plugin.App.Wpf.ViewModels
                     catch (Exception ex)
                     {
                         _logger.Error(ex, ex.Message);
+                        _dialogService.ShowNotification("Ошибка", "Не удалось сохранить настройки отправки заказов: " + ex.Message, "Назад");
                     }
                 }
                 else

@@ -267,7 +267,7 @@ namespace Plugin.App.Services.SailPlay
             List<IOrder> childOrders = order.GetChildOrders(_operationService, _externalDataService);
 
             //Получаем распределение скидки по заказам для записи экстернали
-            Dictionary<Guid, decimal> orderToPoints = OrderExtensions.GetPointToOrders(childOrders, this.GetCalc(order, points).Cart);
+            Dictionary<Guid, decimal> orderToPoints = OrderExtensions.GetPointToOrders(childOrders, this.GetCalc(order, points)?.Cart);
 
             foreach (IOrder subOrder in childOrders)
             {
@@ -389,7 +389,7 @@ namespace Plugin.App.Services.SailPlay
             
             if (result != null)
             {
-                if (result.StatusCode.Equals(System.Net.HttpStatusCode.OK) && result != null && result.Data.Status.Equals(Clients.SailPlay.Enums.ResponceStatus.Ok))
+                if (result.StatusCode.Equals(System.Net.HttpStatusCode.OK) && result != null && result.Data?.Status.Equals(Clients.SailPlay.Enums.ResponceStatus.Ok) == true)
                 {
                     var marketingActionList = result.Data.Promocodes.Where(q => q.PossibleMarketingAction.Any())
                         .SelectMany(s => s.PossibleMarketingAction).ToList();
@@ -716,7 +716,7 @@ namespace Plugin.App.Services.SailPlay
             else
             {
                 var splitOrderData = this._orderService.GetSailPlayOrder(order, null);
-                points = splitOrderData.DiscountPoints;
+                points = splitOrderData?.DiscountPoints ?? 0;
             }
 
             return points;
@@ -752,13 +752,12 @@ namespace Plugin.App.Services.SailPlay
 
             if (_paymentService.GetPointsCount(order) > decimal.Zero)
             {
-                order = operationService.GetOrderById(order.Id);
-                IPaymentItem payment = order.Payments.First(item => item.Type.Id == pointsType.Id);
-
                 try
                 {
                     RetryIfEntityModified(() =>
                     {
+                        order = operationService.GetOrderById(order.Id);
+                        IPaymentItem payment = order.Payments.First(item => item.Type.Id == pointsType.Id);
                         operationService.DeletePaymentItem(payment, order, _credentials);
                     });
                 }

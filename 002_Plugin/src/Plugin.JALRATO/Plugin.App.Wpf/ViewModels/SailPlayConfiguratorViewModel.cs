@@ -145,7 +145,7 @@ namespace Plugin.App.Wpf.ViewModels
             _logger = logger;
             LoadCommand = ReactiveCommand.CreateFromObservable(LoadCommandHandle);
             CloseCommand = ReactiveCommand.CreateFromObservable(CloseCommandHandle);
-            SaveConfigCommand = ReactiveCommand.CreateFromObservable(SaveConfigObservable);
+            SaveConfigCommand = ReactiveCommand.CreateFromObservable(SaveConfigObservable, LoadCommand.IsExecuting.Select(loading => !loading));
             OpenOrderHandlingSettingsCommand = ReactiveCommand.CreateFromObservable(OpenOrderHandlingSettings);
             LoadCommand.Execute().RunAsync(_tokenSource.Token);
         }
@@ -193,6 +193,7 @@ namespace Plugin.App.Wpf.ViewModels
                         catch (Exception ex)
                         {
                             _logger.Error(ex, "Ошибка при сохранении конфигурации", ex.Message);
+                            _dialogService.ShowNotification("Ошибка", "Не удалось сохранить конфигурацию: " + ex.Message, "Назад");
                         }
                     }
                     else

@@ -77,7 +77,7 @@ namespace Plugin.App.Services
 
             try
             {
-                var restClient = new RestClient(_configurationService.Get().FirstSailPlayAccount.Server);
+                using var restClient = new RestClient(_configurationService.Get().FirstSailPlayAccount.Server);
                 var request = new RestRequest("/", Method.Get);
                 var response = restClient.Execute(request);
                 if (response.StatusCode == 0)
@@ -147,11 +147,11 @@ namespace Plugin.App.Services
                         ExecutionTime = DateTimeOffset.UtcNow
                     };
                 }
-                else if (loginResult.Data.Status == Clients.SailPlay.Enums.ResponceStatus.Error)
+                else if (loginResult.Data?.Status != Clients.SailPlay.Enums.ResponceStatus.Ok)
                 {
                     diagnosticItem = new DiagnosticItem
                     {
-                        Description = loginResult.Data.Message,
+                        Description = loginResult.Data?.Message ?? "Система SailPlay ответила ошибкой.",
                         Success = false,
                         DiagnosticKey = diagnosticKey,
                         ExecutionTime = DateTimeOffset.UtcNow

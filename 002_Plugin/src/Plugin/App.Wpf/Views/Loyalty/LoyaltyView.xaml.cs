@@ -205,35 +205,40 @@ namespace Plugin.App.Wpf.Views.Loyalty
 						ViewModel,
 						vm => vm.OfflineMode,
 						v => v.ApplyPointsButton.Visibility,
-						isOffline => isOffline ? Visibility.Collapsed : Visibility.Visible);
+						isOffline => isOffline ? Visibility.Collapsed : Visibility.Visible)
+					.DisposeWith(disposable);
 
 				this
 					.OneWayBind(
 						ViewModel,
 						vm => vm.OfflineMode,
 						v => v.PromoGrid.Visibility,
-						isOffline => isOffline ? Visibility.Collapsed : Visibility.Visible);
+						isOffline => isOffline ? Visibility.Collapsed : Visibility.Visible)
+					.DisposeWith(disposable);
 
 				this
 					.OneWayBind(
 						ViewModel,
 						vm => vm.OfflineMode,
 						v => v.OfflineTagsBorder.Visibility,
-						isOffline => isOffline ? Visibility.Visible : Visibility.Collapsed);
+						isOffline => isOffline ? Visibility.Visible : Visibility.Collapsed)
+					.DisposeWith(disposable);
 
 				this
 					.OneWayBind(
 						ViewModel,
 						vm => vm.OfflineMode,
 						v => v.OfflineActionsBorder.Visibility,
-						isOffline => isOffline ? Visibility.Visible : Visibility.Collapsed);
+						isOffline => isOffline ? Visibility.Visible : Visibility.Collapsed)
+					.DisposeWith(disposable);
 
 				this
 					.OneWayBind(
 						ViewModel,
 						vm => vm.OfflineMode,
 						v => v.PointsBalanceTextBlock.Text,
-						isOffline => "---");
+						isOffline => isOffline ? "---" : ViewModel.PointsBalance.ToString())
+					.DisposeWith(disposable);
 
 				// Теги и акции создаются в фоне (LoadTags, LoadMarketingActions): их представления ставятся в окно через диспетчер.
 				this

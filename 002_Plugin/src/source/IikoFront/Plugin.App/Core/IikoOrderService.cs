@@ -257,7 +257,7 @@ namespace Plugin.App.Services.IikoFront
                 {
                     _logger.Debug("Был найден клиент: {@Client}", client);
 
-                    if (!client.Name.Equals(userName, StringComparison.OrdinalIgnoreCase))
+                    if (!string.IsNullOrEmpty(userData.FirstName) && !client.Name.Equals(userName, StringComparison.OrdinalIgnoreCase))
                     {
                         operationService.ChangeClientName(userName, client, _credentials);
                         client = GetIIkoClient(userData, operationService);

@@ -59,6 +59,7 @@ namespace Plugin.App.Services.IikoWaiter
         {
             if (config.Enabled != _config.Enabled)
             {
+                TryChangeIikoWaiterConfig(config);
                 if (config.Enabled)
                 {
                     _server.Start(config.Host, config.Port);
@@ -110,7 +111,7 @@ namespace Plugin.App.Services.IikoWaiter
                     json["Loyalty"]["ExternalLoyalty"]["BonusPaymentTypeId"] =
                         _paymentService.GetPointPaymentType().Id.ToString();
 
-                    json["Loyalty"]["ExternalLoyalty"]["DepositPaymentTypeId"] = Guid.Empty.ToString();
+                    json["Loyalty"]["ExternalLoyalty"]["DepositPaymentTypeId"] = config.DepositPaymentTypeId.ToString();
                     text = json.ToString();
                     File.WriteAllText(pathToWaiterServerConfig, text);
                     return true;
