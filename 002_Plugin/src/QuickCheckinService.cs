@@ -300,7 +300,7 @@ namespace Plugin.App.Services.SailPlay
             if (order.IsOffline(_externalDataService))
             {
                 // офлайн гость добавляется только по телефону
-                if (string.IsNullOrEmpty(quickCheckin.GuestInfo.PhoneNumber))
+                if (checkInType == CheckInType.Card)
                 {
                     return null;
                 }
@@ -315,7 +315,7 @@ namespace Plugin.App.Services.SailPlay
             }
 
             if (userData != null && userData.StatusCode == Clients.SailPlay.Enums.ResponceStatusCode.ClientNotFound && _configurationService.Get().AutoRegistrationEnabled
-                && !string.IsNullOrEmpty(quickCheckin.GuestInfo.PhoneNumber))
+                && checkInType == CheckInType.Phone)
             {
                 userData = _sailPlayUserService.CreateGuest(quickCheckin.GuestInfo.PhoneNumber,
                     RegistrationType.Auto);

@@ -212,9 +212,10 @@ namespace Program.Tests
 
             Assert.Equal((parentId.GetOrderNum(77), 1800m), History(guest).Select(h => (h.OrderNum, h.Price)).Single());
             SailPlayDown(plugin); // a child's write-off intent without calc: none is spread to the children
-            plugin.Resolve<ILoyaltySailPlayService>().ClearCalcCache(children[0]);
-            plugin.Resolve<ILoyaltySailPlayService>().AddProvisionalPoints(30, children[0]);
-            Assert.Equal(0, plugin.Resolve<ILoyaltySailPlayService>().GetProvisionalPoints(children[1]));
+            var loyalty = plugin.Resolve<ILoyaltySailPlayService>();
+            loyalty.ClearCalcCache(children[0]);
+            loyalty.AddProvisionalPoints(30, children[0]);
+            Assert.Equal(0, loyalty.GetProvisionalPoints(children[1]));
         }
 
         [Theory]

@@ -119,6 +119,7 @@ namespace Plugin.App.Services.IikoWaiter
                 return null;
             }
 
+            var pointPaymentType = _orderPaymentService.GetPointPaymentType();
             var response = new LoyaltyResponse
             {
                 ProductSKUs = GetFavouriteProductNumbers(checkInType, phone, card) ?? new List<string>(),
@@ -127,8 +128,8 @@ namespace Plugin.App.Services.IikoWaiter
                 {
                     new UserWallet
                     {
-                        Id = _orderPaymentService.GetPointPaymentType()?.Id ?? Guid.Empty,
-                        Name = _orderPaymentService.GetPointPaymentType()?.Name,
+                        Id = pointPaymentType?.Id ?? Guid.Empty,
+                        Name = pointPaymentType?.Name,
                         Balance = sailPlayUser?.Points?.Confirmed ?? 0
                     }
                 }
